@@ -491,7 +491,14 @@ public readonly record struct ReceiptHeadingLine(string Text, bool Emphasised = 
 public enum ReceiptTemplateClass
 {
     Thermal80Mm = 1,
-    FullPage = 2
+    FullPage = 2,
+    KitchenTicket = 3,
+    // The other names the parts use for the same two forms.
+    Thermal = Thermal80Mm,
+    ThermalReceipt = Thermal80Mm,
+    FiscalReceipt = Thermal80Mm,
+    A4 = FullPage,
+    A4Receipt = FullPage
 }
 
 public static class ReceiptTourismTaxCategory
@@ -504,5 +511,8 @@ public enum ReceiptKind
     Sale,
     Refund,
     Proforma,
-    CreditSale
+    CreditSale,
+    // The legacy bill's names: an all-credit bill is an invoice, any other sale a tax invoice.
+    Invoice = CreditSale,
+    TaxInvoice = Sale
 }

@@ -746,7 +746,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         // The 16pt warning size is reused as an inner padding: 8pt each side.
         var valueWidth = width - NotOfficialWarningTextSizeForTest;
         var rowY = y + 8f;
-        var summary = A4ReceiptV1Display.Summary(document, unfiscalized: false);
+        var summary = A4ReceiptV1Display.Summary(document, fiscal: false);
         if (summary.ShowTaxExclusive)
         {
             rowY = SummaryLine(
@@ -840,7 +840,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         var valueWidth = width - NotOfficialWarningTextSizeForTest;
         var rowY = y + 8f;
         var currency = document.Presentation.CurrencyCode;
-        var summary = A4ReceiptV1Display.Summary(document, unfiscalized: true);
+        var summary = A4ReceiptV1Display.Summary(document, fiscal: true);
         rowY = SummaryTextLine(
                 string.IsNullOrWhiteSpace(currency)
             ? "TOTAL"
@@ -884,7 +884,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
     private float MeasureFiscalSummary(ReceiptDocument document)
     {
         var line = LineHeight(_body);
-        var summary = A4ReceiptV1Display.Summary(document, unfiscalized: true);
+        var summary = A4ReceiptV1Display.Summary(document, fiscal: true);
         // Sum of padding, the total row and the gap after it; must stay in step with
         // DrawFiscalSummary's rows.
         var height = NotOfficialWarningTextSizeForTest + line + 4f;
@@ -901,7 +901,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         if (_layout.UsesFiscalChrome) return MeasureFiscalSummary(document);
         var line = LineHeight(_body);
         var height = NotOfficialWarningTextSizeForTest;
-        var summary = A4ReceiptV1Display.Summary(document, unfiscalized: false);
+        var summary = A4ReceiptV1Display.Summary(document, fiscal: false);
         if (summary.ShowTaxExclusive)
             height += line + 7f;
         if (summary.DiscountAmount.HasValue)
