@@ -301,7 +301,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
     /// <summary>
     /// Prefers the colour mark, falling back to the black one.
     /// </summary>
-    private static SKBitmap? LoadRraMark() =>
+    internal static SKBitmap? LoadRraMark() =>
         LoadEmbeddedImage("rra-receipt-logo-colour.png")
         ?? LoadEmbeddedImage("rra-receipt-logo.png");
 
@@ -1094,7 +1094,9 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         return y + LogoHeight(logo, logoWidth);
     }
 
-    private void DrawQr(QRCoder.QRCodeData data, float x, float y, float size)
+    private void DrawQr(QRCoder.QRCodeData data, float x, float y, float size) => DrawQr(_canvas!, data, x, y, size, _qr);
+
+    internal static void DrawQr(SKCanvas canvas, QRCoder.QRCodeData data, float x, float y, float size, SKPaint paint)
     {
         // Cell size is the target size divided by module count, so a 29-module code at 60pt gives
         // cells of about 2.07pt.
@@ -1102,13 +1104,13 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         for (var row = 0; row < data.ModuleMatrix.Count; row++)
         for (var column = 0; column < data.ModuleMatrix[row].Length; column++)
             if (data.ModuleMatrix[row][column])
-                _canvas!.DrawRect(x + column * cell, y + row * cell, cell, cell, _qr);
+                canvas.DrawRect(x + column * cell, y + row * cell, cell, cell, paint);
     }
 
-    private static float LogoHeight(SKBitmap logo, float width) =>
+    internal static float LogoHeight(SKBitmap logo, float width) =>
         logo.Width == 0 ? 0f : width * logo.Height / logo.Width;
 
-    private static float LogoWidth(SKBitmap logo, float height) =>
+    internal static float LogoWidth(SKBitmap logo, float height) =>
         logo.Height == 0 ? 0f : height * logo.Width / logo.Height;
 
     // Ink-based placement for the fiscal header's left/right marks, delegated
@@ -1140,11 +1142,16 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         // are kept whole, so the encoded value grows with them.
         var sequence = document.Identity.DocumentNumber.PadLeft(8, '0');
         var value = $"1{document.Identity.OccurredAt:yyyyMMddHHmmss}-{sequence}";
+        DrawBarcode(_canvas!, value, BarcodeFormat.CODE_128, x, y, width, height, _qr);
+    }
+
+    internal static void DrawBarcode(SKCanvas canvas, string value, BarcodeFormat format, float x, float y, float width, float height, SKPaint paint)
+    {
         // Encodes at twice the target size in pixels (e.g. 128×20pt asks for 256×40) so the module
         // grid is fine enough to scale down without losing bars.
         var matrix = new MultiFormatWriter().encode(
             value,
-            BarcodeFormat.CODE_128,
+            format,
             System.Math.Max(1, (int)System.Math.Ceiling(width * 2f)),
             System.Math.Max(1, (int)System.Math.Ceiling(height * 2f)),
             new Dictionary<EncodeHintType, object> { [EncodeHintType.MARGIN] = 0 }
@@ -1161,12 +1168,12 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         for (var row = 0; row < matrix.Height; row++)
             for (var column = firstColumn; column <= lastColumn; column++)
                 if (matrix[column, row])
-                    _canvas!.DrawRect(
+                    canvas.DrawRect(
                         x + (column - firstColumn) * moduleWidth,
                         y + row * moduleHeight,
                         moduleWidth,
                         moduleHeight,
-                        _qr
+                        paint
                     );
     }
 
@@ -1342,7 +1349,14 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         return lines.Count == 0 ? null : string.Join("\n", lines);
     }
 
-    private float DrawTextTop(string text, SKPaint paint, float x, float top, float width, SKTextAlign alignment = SKTextAlign.Left)
+    private float DrawTextTop(string text, SKPaint paint, float x, float top, float width, SKTextAlign alignment = SKTextAlign.Left) =>
+        DrawTextTop(_canvas!, text, paint, x, top, width, alignment);
+
+    /// <summary>
+    /// Without a canvas the text is only measured: the same lines are counted and the same height
+    /// is returned.
+    /// </summary>
+    internal static float DrawTextTop(SKCanvas? canvas, string text, SKPaint paint, float x, float top, float width, SKTextAlign alignment = SKTextAlign.Left)
     {
         // Blank text draws nothing and takes no height, unlike Wrap, which counts it as one line.
         if (string.IsNullOrWhiteSpace(text))
@@ -1362,7 +1376,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         var lines = Wrap(text, paint, width);
         foreach (var line in lines)
         {
-            _canvas!.DrawText(line, drawX, baseline, paint);
+            canvas?.DrawText(line, drawX, baseline, paint);
             baseline += lineHeight;
         }
 
@@ -1424,13 +1438,16 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
     /// <summary>
     /// Line pitch is 1.28 times the text size, e.g. 8pt body text advances 10.24pt per line.
     /// </summary>
-    private static float LineHeight(SKPaint paint) => paint.TextSize * 1.28f;
+    internal static float LineHeight(SKPaint paint) => paint.TextSize * 1.28f;
 
-    private void DrawDashedLine(float x1, float y1, float x2, float y2, SKPaint paint, float on, float off)
+    private void DrawDashedLine(float x1, float y1, float x2, float y2, SKPaint paint, float on, float off) =>
+        DrawDashedLine(_canvas!, x1, y1, x2, y2, paint, on, off);
+
+    internal static void DrawDashedLine(SKCanvas canvas, float x1, float y1, float x2, float y2, SKPaint paint, float on, float off)
     {
         using var effect = SKPathEffect.CreateDash([on, off], 0);
         using var dashed = Stroke(paint.Color, paint.StrokeWidth, effect);
-        _canvas!.DrawLine(x1, y1, x2, y2, dashed);
+        canvas.DrawLine(x1, y1, x2, y2, dashed);
     }
 
     private void DrawDashedLine(float x1, float y, float x2, SKPaint paint, float on, float off) =>
@@ -1501,7 +1518,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         return paint;
     }
 
-    private static SKPaint Stroke(SKColor color, float width, SKPathEffect? pathEffect = null) => new()
+    internal static SKPaint Stroke(SKColor color, float width, SKPathEffect? pathEffect = null) => new()
     {
         Color = color,
         StrokeWidth = width,
