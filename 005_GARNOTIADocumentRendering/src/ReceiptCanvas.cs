@@ -190,15 +190,15 @@ internal sealed class ReceiptCanvas(
         Space(6f);
         Flow("SDC INFORMATION", LegacyText, paint);
         Space(7.5f);
-        foreach (var (key, value) in new[]
-                 {
-                     ($"DATE: {fiscal.Date}", $"TIME: {fiscal.Time}"), ("SDC ID:", fiscal.SdcId),
-                     ("RECEIPT NUMBER:", fiscal.ReceiptNumber), ("REF. NORMAL RECEIPT#:", fiscal.OriginalReceiptNumber),
-                     ("MRC:", fiscal.MrcNumber)
-                 })
+        var pairs = new List<(string Key, string Value)>
         {
-            // Only the refund reference is left out when blank.
-            if (key.StartsWith("REF.", StringComparison.Ordinal) && value.Length == 0) continue;
+            ($"DATE: {fiscal.Date}", $"TIME: {fiscal.Time}"), ("SDC ID:", fiscal.SdcId), ("RECEIPT NUMBER:", fiscal.ReceiptNumber)
+        };
+        // Only a refund names the receipt it refunds.
+        if (fiscal.OriginalReceiptNumber.Length > 0) pairs.Add(("REF. NORMAL RECEIPT#:", fiscal.OriginalReceiptNumber));
+        pairs.Add(("MRC:", fiscal.MrcNumber));
+        foreach (var (key, value) in pairs)
+        {
             Columns(key, value, LegacyText, paint);
             Space(1.5f);
         }
