@@ -13,7 +13,7 @@ public interface IPrintHost
     Task PrintBill(BillPrint billPrint);
     Task PrintOrder(OrderPrint orderPrint);
     /// <summary>Opens the cash drawer attached to a printer.</summary>
-    void OpenCashDrawer(string? printerName);
+    bool OpenCashDrawer(string? printerName);
 }
 
 public class RemotePrintRequest

@@ -4,7 +4,7 @@ using System.Net.Http.Headers;
 namespace ObbeRo.Core.Updates
 {
     /// <summary>Copies an update feed entry to disk, continuing where an earlier copy stopped and checking what arrives is what the feed promised.</summary>
-    internal static class UpdateDownload
+    public static class UpdateDownload
     {
         /// <summary>How long the download may go without receiving anything before it is given up.</summary>
         public static readonly TimeSpan IdleLimit = TimeSpan.FromMinutes(1);
