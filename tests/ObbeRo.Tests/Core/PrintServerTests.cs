@@ -48,7 +48,10 @@ public sealed class PrintServerTests(RunningPrintServer server)
     public async Task GetPrintAnswersOnBothPorts()
     {
         Assert.Null(WebServer.BrowserPortUnavailable);
-        Assert.Equal("It works!", await Http.GetStringAsync(Browser + "/print"));
+        var page = new HttpRequestMessage(HttpMethod.Get, Browser + "/print") { Headers = { { "Origin", "https://apps.till.example" } } };
+        var answer = await Http.SendAsync(page);
+        Assert.Equal("It works!", await answer.Content.ReadAsStringAsync());
+        Assert.Equal("*", answer.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Contains("\"paired\":false", await Http.GetStringAsync(Phone + "/print"));
     }
 
