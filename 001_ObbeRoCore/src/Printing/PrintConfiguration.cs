@@ -12,12 +12,12 @@ namespace ObbeRo.Core.Printing;
 public sealed class PrintConfiguration(ISettingsStore store, IPrinterFacts facts, string defaultVirtualWriterPatterns)
 {
     /// <summary>Port a thermal printer listens on when none is given.</summary>
-    public const int DefaultPort = 9100;
+    const int DefaultPort = 9100;
 
-    public const string RouteLegacy = "legacy";
-    public const string RouteSocket = "socket";
-    public const string RouteRaw = "raw";
-    public const string RouteAuto = "auto";
+    const string RouteLegacy = "legacy";
+    const string RouteSocket = "socket";
+    const string RouteRaw = "raw";
+    const string RouteAuto = "auto";
 
     /// <summary>Name patterns of printers with no hardware behind them, as this platform ships them.</summary>
     public string DefaultVirtualWriterPatterns { get; } = defaultVirtualWriterPatterns;
