@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using Microsoft.Win32;
+using ObbeRo.Core.Printing;
 using Printing.Classes.Print.Network;
 
 namespace Printing.Classes;

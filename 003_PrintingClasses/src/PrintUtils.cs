@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using GARNOTIA.DocumentRendering;
 using GARNOTIA.DocumentRendering.Contracts;
-using Printing.Classes.Models;
+using ObbeRo.Core.Models;
 using Printing.Classes.Print;
 using System;
 using System.Collections.Generic;

@@ -31,7 +31,7 @@ internal static class A4ReceiptDirectPrinter
     /// </summary>
     private const double PageSizeDriftTolerance = 0.1;
 
-    public static void Print(Printing.Classes.Models.BillPrint bill)
+    public static void Print(ObbeRo.Core.Models.BillPrint bill)
     {
         var receipt = A4ReceiptDocumentSource.Read(bill);
         // Rendering happens before the print job is created, so an empty or failing render never

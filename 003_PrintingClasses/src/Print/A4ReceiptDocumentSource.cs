@@ -2,7 +2,7 @@ using System.Drawing.Imaging;
 using Newtonsoft.Json;
 using GARNOTIA.DocumentRendering;
 using GARNOTIA.DocumentRendering.Contracts;
-using Printing.Classes.Models;
+using ObbeRo.Core.Models;
 
 namespace Printing.Classes.Print;
 

@@ -1,5 +1,5 @@
 using GARNOTIA.DocumentRendering;
-using Printing.Classes.Models;
+using ObbeRo.Core.Models;
 
 namespace Printing.Classes.Print;
 

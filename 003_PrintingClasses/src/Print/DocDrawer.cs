@@ -9,7 +9,6 @@ using System.IO;// PATH
 using System.Linq;
 using System.Reflection;// VERSION
 using ZXing;
-using ZXing.Windows.Compatibility;
 using QRCoder;
 
 namespace Printing.Classes.Print
@@ -591,7 +590,7 @@ namespace Printing.Classes.Print
             var height = 32;
             var width = height * zoom;
 
-            var barcodeWriter = new BarcodeWriter<Bitmap>
+            var barcodeWriter = new BarcodeWriterGeneric
             {
                 Format = BarcodeFormat.CODE_128,
                 Options = new ZXing.Common.EncodingOptions
@@ -600,11 +599,15 @@ namespace Printing.Classes.Print
                     Height = height,
                     Margin = 0,
                 },
-                Renderer = new BitmapRenderer(),
             };
 
-            using (var barcodeBitmap = barcodeWriter.Write(content))
+            var matrix = barcodeWriter.Encode(content);
+            using (var barcodeBitmap = new Bitmap(matrix.Width, matrix.Height))
             {
+                for (int x = 0; x < matrix.Width; x++)
+                    for (int y = 0; y < matrix.Height; y++)
+                        barcodeBitmap.SetPixel(x, y, matrix[x, y] ? Color.Black : Color.White);
+
                 Point startPointStrokeNumber = new Position()
                 {
                     Y = CurrentPosition.Y,
@@ -628,12 +631,13 @@ namespace Printing.Classes.Print
             // including the quiet zone, and the result is scaled into an 84 px square.
             using (var qrCodeGenerator = new QRCodeGenerator())
             using (var qrCodeData = qrCodeGenerator.CreateQrCode(qrCodeDataText, QRCodeGenerator.ECCLevel.L))
-            using (var qrCode = new QRCode(qrCodeData))
-            using (var qrBitmap = qrCode.GetGraphic(
+            using (var qrCode = new PngByteQRCode(qrCodeData))
+            using (var qrStream = new MemoryStream(qrCode.GetGraphic(
                 QrSourcePixelsPerModule,
                 Color.Black,
                 Color.White,
-                drawQuietZones: true))
+                drawQuietZones: true)))
+            using (var qrBitmap = new Bitmap(qrStream))
             {
                 Point startPoint = new Position()
                 {

@@ -1,3 +1,4 @@
+using ObbeRo.Core.Printing;
 using Printing.Classes.Print.Network;
 using System.Drawing;
 using System.Drawing.Printing;
@@ -27,6 +28,7 @@ namespace Printing.Classes.Print
 
         public Document(Header header, Table table, Footer footer, string printerName, short printCopies, bool isBill=false, string warningMessage=null)
         {
+            AppSettings.init();
             _document = new PrintDocument();
             PrintTarget target = PrintDispatcher.ResolveTarget(printerName);
             bool isDirectPrinter = target.IsDirect;

@@ -23,11 +23,11 @@ internal static class KitchenTicketPrinter
         // at 203 dpi, e.g. 576 dots gives 576 / 203 * 72 ≈ 204.3 pt.
         if (PrintDispatcher.TryPrintRenderedDirect(
                 order.PrinterName,
-                widthDots => Decode(renderer.Render(document, MeasureDpi, blackAndWhite: true, forcedWidthPoints: widthDots / 203f * 72f)),
+                widthDots => Decode(renderer.Render(document, MeasureDpi, monochrome: true, pageWidthPoints: widthDots / 203f * 72f)),
                 documentName))
             return;
 
-        var measured = renderer.Render(document, MeasureDpi, blackAndWhite: true);
+        var measured = renderer.Render(document, MeasureDpi, monochrome: true);
         using var printDocument = new PrintDocument { DocumentName = documentName };
         if (!string.IsNullOrWhiteSpace(order.PrinterName))
             printDocument.PrinterSettings.PrinterName = order.PrinterName;
@@ -51,7 +51,7 @@ internal static class KitchenTicketPrinter
             // The ticket is re-rendered at the device resolution only inside 72–600 dpi; outside
             // that range the 203-dpi measurement is drawn as is.
             using var page = Decode(deviceDpi is >= 72 and <= 600
-                ? renderer.Render(document, deviceDpi, blackAndWhite: true, forcedWidthPoints: renderWidthPoints)
+                ? renderer.Render(document, deviceDpi, monochrome: true, pageWidthPoints: renderWidthPoints)
                 : measured);
             using var image = MonochromePageImage.FromBlackAndWhite(page);
             PrinterPageImage.Draw(graphics, image, new Rectangle(0, 0, image.Width, image.Height));

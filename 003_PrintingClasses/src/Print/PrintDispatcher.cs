@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.IO;
+using ObbeRo.Core.Printing;
 using Printing.Classes.Print.Network;
 
 namespace Printing.Classes.Print
@@ -45,7 +46,7 @@ namespace Printing.Classes.Print
             using (MemoryStream stream = new MemoryStream())
             {
                 stream.Write(EscPos.Initialize, 0, EscPos.Initialize.Length);
-                byte[] raster = EscPos.EncodeRaster(image, 128, 160);
+                byte[] raster = BitmapTones.EncodeRaster(image);
                 stream.Write(raster, 0, raster.Length);
                 byte[] tail = EscPos.FeedAndCut(4);
                 stream.Write(tail, 0, tail.Length);
@@ -111,6 +112,19 @@ namespace Printing.Classes.Print
             document.Print();
         }
 
+        // For a direct printer, renders one page at the printer's dot width and sends it as raster; false leaves
+        // a spooler queue to the caller's own print path.
+        public static bool TryPrintRenderedDirect(string printerName, Func<int, Bitmap> render, string documentName)
+        {
+            PrintTarget target = PrintPreferences.ResolveTarget(printerName);
+            if (!target.IsDirect) return false;
+
+            int paperWidthDots = target.PaperWidthDots > 0 ? target.PaperWidthDots : PrintPreferences.NetworkPaperWidthDots;
+            using (Bitmap page = render(paperWidthDots))
+                Deliver(target, BuildPayload(new List<Bitmap> { page }, 1), documentName);
+            return true;
+        }
+
         private static void PrintAsRaster(PrintDocument document, PrintTarget target)
         {
             // A target with no paper width falls back to the network default dot width.
@@ -151,7 +165,7 @@ namespace Printing.Classes.Print
                     stream.Write(EscPos.Initialize, 0, EscPos.Initialize.Length);
                     foreach (Bitmap page in pages)
                     {
-                        byte[] raster = EscPos.EncodeRaster(page, 128, 160);
+                        byte[] raster = BitmapTones.EncodeRaster(page);
                         stream.Write(raster, 0, raster.Length);
                     }
                     byte[] tail = EscPos.FeedAndCut(4);

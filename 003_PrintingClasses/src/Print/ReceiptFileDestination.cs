@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using Printing.Classes.Models;
+using ObbeRo.Core.Models;
 
 namespace Printing.Classes.Print
 {

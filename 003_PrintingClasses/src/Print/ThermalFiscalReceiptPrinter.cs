@@ -6,7 +6,7 @@ using System.IO;
 using Newtonsoft.Json;
 using GARNOTIA.DocumentRendering;
 using GARNOTIA.DocumentRendering.Contracts;
-using Printing.Classes.Models;
+using ObbeRo.Core.Models;
 
 namespace Printing.Classes.Print
 {
