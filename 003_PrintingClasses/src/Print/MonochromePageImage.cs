@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
+using ObbeRo.Core.Printing;
 
 namespace Printing.Classes.Print;
 
@@ -11,7 +12,8 @@ namespace Printing.Classes.Print;
 internal static class MonochromePageImage
 {
     /// <summary>
-    /// A pixel is black where it is darker than mid grey over white paper; transparent is white.
+    /// A pixel is black where its tone on white paper is below 128, the threshold the raster
+    /// route uses; transparent is white.
     /// Palette index 0 is black and 1 white, as PrinterPageImage reads them.
     /// </summary>
     public static Bitmap FromBlackAndWhite(Bitmap source)
@@ -32,10 +34,10 @@ internal static class MonochromePageImage
                 Array.Clear(bits);
                 for (int x = 0; x < width; x++)
                 {
-                    int i = x * 4, alpha = pixels[i + 3];
-                    // The grey level composited over white: (B + G + R) / 3 weighted by alpha.
-                    int grey = ((pixels[i] + pixels[i + 1] + pixels[i + 2]) * alpha + 3 * 255 * (255 - alpha)) / (3 * 255);
-                    if (grey >= 128) bits[x >> 3] |= (byte)(0x80 >> (x & 7));
+                    int i = x * 4;
+                    // B, G, R, A in memory; a set bit is palette index 1, white.
+                    if (EscPos.Tone(pixels[i + 2], pixels[i + 1], pixels[i], pixels[i + 3]) >= 128)
+                        bits[x >> 3] |= (byte)(0x80 >> (x & 7));
                 }
                 Marshal.Copy(bits, 0, IntPtr.Add(to.Scan0, y * to.Stride), bits.Length);
             }
