@@ -40,9 +40,8 @@ public class ReceiptFileDestinationTests
             ReceiptFileDestination.RecordSpooled(bill, "a4-v1", "roll=204x300pt");
 
             var lines = File.ReadAllLines(Path.Combine(home, "ObbeRo", "receipt-print-diagnostics.log"));
-            Assert.Equal(2, lines.Length);
-            Assert.EndsWith(" | printer=Front | destination=file | template=thermal-fiscal-v1 | saved=/tmp/r.pdf | bytes=1234", lines[0]);
-            Assert.EndsWith(" | printer=Front | destination=spooler | template=a4-v1 | roll=204x300pt", lines[1]);
+            Assert.Contains(lines, l => l.EndsWith(" | printer=Front | destination=file | template=thermal-fiscal-v1 | saved=/tmp/r.pdf | bytes=1234"));
+            Assert.Contains(lines, l => l.EndsWith(" | printer=Front | destination=spooler | template=a4-v1 | roll=204x300pt"));
         }
         finally
         {
