@@ -160,7 +160,7 @@ namespace ObbeRo
                 this.bar = bar;
             }
 
-            public void OnFindResult(IWebBrowser chromiumWebBrowser, IBrowser browser, int identifier, int count, Structs.Rect selectionRect, int activeMatchOrdinal, bool finalUpdate)
+            public void OnFindResult(IWebBrowser chromiumWebBrowser, IBrowser browser, int identifier, int count, CefSharp.Structs.Rect selectionRect, int activeMatchOrdinal, bool finalUpdate)
             {
                 // CEF sends interim counts while scanning, so only the final update is shown.
                 // BeginInvoke needs a window handle and would throw before one exists.

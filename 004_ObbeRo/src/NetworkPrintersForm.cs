@@ -1,7 +1,7 @@
 using System.Globalization;
 using ObbeRo.Core.Printing;
-using ObbeRo.Printing.Classes;
-using ObbeRo.Printing.Classes.Print;
+using Printing.Classes;
+using Printing.Classes.Print;
 
 namespace ObbeRo
 {

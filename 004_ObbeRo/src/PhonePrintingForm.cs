@@ -205,7 +205,7 @@ namespace ObbeRo
             layout.RowCount = row + 1;
         }
 
-        private static void AddFieldRow(TableLayoutPanel layout, string caption, Control input)
+        internal static void AddFieldRow(TableLayoutPanel layout, string caption, Control input)
         {
             var row = layout.RowCount;
             var label = NewLabel(caption);
@@ -229,7 +229,7 @@ namespace ObbeRo
             };
         }
 
-        private static Button NewButton(string text)
+        internal static Button NewButton(string text)
         {
             return new Button
             {

@@ -10,7 +10,7 @@ using ObbeRo.includes.printing.HtmlToPDF;
 using System.Net.Sockets;
 using System.Drawing.Printing;
 using System.Drawing;
-using ObbeRo.Printing.Classes;
+using Printing.Classes;
 using ObbeRo.Core.Models;
 using ObbeRo.Services;
 

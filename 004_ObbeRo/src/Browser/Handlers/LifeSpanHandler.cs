@@ -3,6 +3,7 @@ using CefSharp.WinForms;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace ObbeRo.Browser.Handlers
 {
