@@ -95,9 +95,7 @@ namespace CefSharp
 
     public enum CefReturnValue
     {
-        Cancel = 0,
-        Continue = 1,
-        ContinueAsync = 2
+        Continue = 1
     }
 
     public interface IRequestHandler
@@ -120,22 +118,16 @@ namespace CefSharp
 
     public interface IWindowInfo
     {
-        int X { get; set; }
-        int Y { get; set; }
-        int Width { get; set; }
-        int Height { get; set; }
+        int X { get; }
+        int Y { get; }
+        int Width { get; }
+        int Height { get; }
         void SetAsChild(IntPtr parentHandle, int left, int top, int right, int bottom);
     }
 
     public enum WindowOpenDisposition
     {
-        Unknown,
-        CurrentTab,
-        SingletonTab,
-        NewForegroundTab,
-        NewBackgroundTab,
-        NewPopup,
-        NewWindow
+        Unknown
     }
 
     public interface ILifeSpanHandler
@@ -164,8 +156,6 @@ namespace CefSharp
     public enum ContextMenuEditState
     {
         None = 0,
-        CanUndo = 1 << 0,
-        CanRedo = 1 << 1,
         CanCut = 1 << 2,
         CanCopy = 1 << 3,
         CanPaste = 1 << 4
@@ -198,7 +188,6 @@ namespace CefSharp
 
     public enum CefErrorCode
     {
-        None = 0,
         Aborted = -3
     }
 
@@ -245,7 +234,6 @@ namespace CefSharp
     public enum KeyType
     {
         RawKeyDown,
-        KeyDown,
         KeyUp,
         Char
     }
@@ -283,12 +271,9 @@ namespace CefSharp
 
     public class JavascriptResponse
     {
-        public bool Success { get; set; }
-        public string Message { get; set; }
-        public object Result { get; set; }
     }
 
-    public interface IJavascriptCallback : IDisposable
+    public interface IJavascriptCallback
     {
         Task<JavascriptResponse> ExecuteAsync(params object[] parms);
     }
@@ -302,25 +287,21 @@ namespace CefSharp
     {
         JavascriptBindingSettings Settings { get; }
         JavascriptBinding.IJavascriptNameConverter NameConverter { get; set; }
-        void Register(string name, object objectToBind, bool isAsync = false, BindingOptions options = null);
-    }
-
-    public class BindingOptions
-    {
+        void Register(string name, object objectToBind, bool isAsync = false);
     }
 
     /// <summary>Keeps what the app registers; nothing here calls it from a page.</summary>
     public class JavascriptObjectRepository : IJavascriptObjectRepository
     {
-        public System.Collections.Generic.Dictionary<string, object> Objects { get; } = new System.Collections.Generic.Dictionary<string, object>();
+        private readonly System.Collections.Generic.Dictionary<string, object> objects = new System.Collections.Generic.Dictionary<string, object>();
 
         public JavascriptBindingSettings Settings { get; } = new JavascriptBindingSettings();
 
         public JavascriptBinding.IJavascriptNameConverter NameConverter { get; set; }
 
-        public void Register(string name, object objectToBind, bool isAsync = false, BindingOptions options = null)
+        public void Register(string name, object objectToBind, bool isAsync = false)
         {
-            Objects[name] = objectToBind;
+            objects[name] = objectToBind;
         }
     }
 }
@@ -329,7 +310,6 @@ namespace CefSharp.JavascriptBinding
 {
     public interface IJavascriptNameConverter
     {
-        string ConvertToJavascript(System.Reflection.MemberInfo memberInfo);
     }
 }
 
@@ -337,14 +317,6 @@ namespace CefSharp.Structs
 {
     public struct Rect
     {
-        public Rect(int x, int y, int width, int height)
-        {
-            X = x;
-            Y = y;
-            Width = width;
-            Height = height;
-        }
-
         public int X { get; }
         public int Y { get; }
         public int Width { get; }

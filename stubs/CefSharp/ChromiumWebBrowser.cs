@@ -17,7 +17,6 @@ namespace CefSharp.WinForms
         }
 
         public string Address { get; private set; }
-        public bool IsLoading { get; private set; }
         public ILifeSpanHandler LifeSpanHandler { get; set; }
         public IJsDialogHandler JsDialogHandler { get; set; }
         public IContextMenuHandler MenuHandler { get; set; }
@@ -47,10 +46,7 @@ namespace CefSharp.OffScreen
     {
         public ChromiumWebBrowser(HtmlString html)
         {
-            Address = html.ToDataUriString();
         }
-
-        public string Address { get; }
 
         public Task WaitForInitialLoadAsync()
         {
