@@ -6,7 +6,7 @@ namespace Printing.Classes.Print.Network;
 
 /// <summary>Installed printers, determined through <see cref="PrinterSettings"/>. GDI reports only the
 /// local name, none of the aliases a spooler can carry.</summary>
-internal sealed class WindowsPrinterFacts : IPrinterFacts
+public sealed class WindowsPrinterFacts : IPrinterFacts
 {
     public string DefaultPrinterName()
     {
