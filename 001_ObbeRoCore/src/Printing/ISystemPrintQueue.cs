@@ -8,4 +8,7 @@ public interface ISystemPrintQueue
 
     /// <summary>One PDF page, printed at the size it was drawn for.</summary>
     void SendPdf(string printerName, byte[] pdf, string jobName, float widthPoints, float heightPoints, int timeoutMs);
+
+    /// <summary>A whole PDF document, every page at the size given; null page ranges print them all.</summary>
+    void SendDocument(string printerName, byte[] pdf, string jobName, float widthPoints, float heightPoints, int copies, string? pageRanges, int timeoutMs);
 }

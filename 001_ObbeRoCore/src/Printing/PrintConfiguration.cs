@@ -117,6 +117,17 @@ public sealed class PrintConfiguration(ISettingsStore store, IPrinterFacts facts
     }
 
     /// <summary>
+    /// Whether a document for this printer is saved as a PDF file in <see cref="ResolveFullPagePdfFolder"/>
+    /// instead: the setting is on and the printer (a blank name is the default one) is a virtual writer.
+    /// </summary>
+    public bool SendsFullPageToFile(string? printerName)
+    {
+        if (!FullPageToPdfFile) return false;
+        var name = string.IsNullOrWhiteSpace(printerName) ? facts.DefaultPrinterName().Trim() : printerName.Trim();
+        return name.Length > 0 && facts.IsVirtualWriter(name);
+    }
+
+    /// <summary>
     /// Whether a print request names a printer of this machine: an installed one under any of its
     /// names, or one a rule is written for. A blank name names none.
     /// </summary>

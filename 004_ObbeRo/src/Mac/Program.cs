@@ -45,7 +45,7 @@ internal static class Program
 
         // Avalonia owns the event loop and the window.
         AppBuilder.Configure<App>().UsePlatformDetect()
-            .AfterSetup(_ =>
+            .AfterSetup(builder =>
             {
                 InitIdentity();
                 MacServices.ReadIdentity();

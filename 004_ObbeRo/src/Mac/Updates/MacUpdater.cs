@@ -140,7 +140,7 @@ internal static class MacUpdater
             if (await MessageDialog.Ask(owner,
                     "Update GARNOTIA now?",
                     "GARNOTIA restarts to finish the update.",
-                    "Restart and Update", "Later", destructive: true))
+                    "Restart and Update", "Later", noIsDefault: true))
                 Install(readyBundle, readyUpdate);
         }
         finally { asking = false; }

@@ -54,7 +54,7 @@ internal sealed class PhonePrintingWindow : Window
 			if (!await MessageDialog.Ask(this,
 					"Replace the pairing key?",
 					"Every phone paired with this Mac will have to scan the new code.",
-					accept: "Replace Key", decline: "Cancel"))
+					yes: "Replace Key", no: "Cancel"))
 				return;
 			MacServices.Pairing.ReplaceKey();
 			Refresh();

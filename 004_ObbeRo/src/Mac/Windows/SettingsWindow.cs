@@ -151,15 +151,15 @@ internal sealed class SettingsWindow : Window
 
         return Form.Groups(
             Form.Group("Your GARNOTIA system",
-                Form.Row("Address", address),
-                Form.Row("Till name", workstation),
+                [Form.Row("Address", address),
+                Form.Row("Till name", workstation)],
                 note: "The till name tells this Mac apart from your other tills in GARNOTIA."),
 
             Form.Group("Window",
-                Form.Row("Open GARNOTIA in", window, Form.Detail("From the next time GARNOTIA opens"))),
+                [Form.Row("Open GARNOTIA in", window, Form.Detail("From the next time GARNOTIA opens"))]),
 
             Form.Group("Receipt logo",
-                Form.PictureRow(logo, "Printed at the top of every receipt", "PNG, black and white prints best", removeLogo, change)));
+                [Form.PictureRow(logo, "Printed at the top of every receipt", "PNG, black and white prints best", removeLogo, change)]));
     }
 
     private Control Printing()
@@ -187,14 +187,14 @@ internal sealed class SettingsWindow : Window
 
         return Form.Groups(
             Form.Group("Receipt printers",
-                Form.Row("Receipt printers on the network", network),
+                [Form.Row("Receipt printers on the network", network),
                 Form.Row("USB receipt printers", usb),
                 Form.Row("Direct printing", direct, rulesSummary),
-                Form.Row("Test page", test, test.Detail)),
+                Form.Row("Test page", test, test.Detail)]),
 
             Form.Group("Phones and other computers",
-                Form.Row("Let them print through this Mac", remotePrinting, remoteStatus),
-                Form.Row("Pair a phone", pair, pairDetail)));
+                [Form.Row("Let them print through this Mac", remotePrinting, remoteStatus),
+                Form.Row("Pair a phone", pair, pairDetail)]));
     }
 
     private Control Footer()
