@@ -1,0 +1,99 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Newtonsoft.Json.Linq;
+using ObbeRo.Core.Browser;
+using ObbeRo.Mac;
+using ObbeRo.Mac.Browser;
+using ObbeRo.Mac.Windows;
+
+using Xunit;
+
+namespace ObbeRo.Tests.Mac;
+
+public class WindowTests
+{
+    [AvaloniaFact]
+    public void Settings_saves_address_till_name_and_start_mode_and_refuses_a_foreign_address()
+    {
+        var main = new MainWindow();
+        main.Show();
+        var settings = new SettingsWindow(main);
+        settings.Show();
+        var boxes = MacTestApp.Find<TextBox>(settings);
+        boxes[0].Text = "https://evil.example/";
+        boxes[1].Text = " Till 7 ";
+        MacTestApp.Click(settings, "Save");
+        var (dialog, text) = MacTestApp.Dialog(settings);
+        Assert.Contains("Address not allowed", text);
+        Assert.Equal(MacSettings.DefaultMasterUri, MacSettings.MasterUri);
+        dialog.Close();
+
+        boxes[0].Text = "pos.till.example";
+        MacTestApp.Find<ToggleButton>(settings).First(button => Equals(button.Content, "Full screen"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        MacTestApp.Click(settings, "Save");
+
+        var stored = JObject.Parse(File.ReadAllText(MacPaths.SettingsFile));
+        Assert.Equal("https://pos.till.example/", (string?)stored["URI"]);
+        Assert.Equal("Till 7", (string?)stored["WorkStation"]);
+        Assert.Equal("Fullscreen", (string?)stored["StartMode"]);
+        Assert.False(settings.IsVisible);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("https://pos.till.example/", main.Browser.Address);
+    }
+
+    [AvaloniaFact]
+    public void Printers_window_refuses_a_rule_it_cannot_read()
+    {
+        MacServices.Printers.PrinterRules = "Bar = raw";
+        var window = new PrintersWindow(network: true, usb: false);
+        window.Show();
+        MacTestApp.Find<TextBox>(window).First(box => box.AcceptsReturn).Text = "Bar = nowhere";
+        MacTestApp.Click(window, "Save Rules");
+        var (dialog, text) = MacTestApp.Dialog(window);
+        Assert.Contains("'nowhere' is not a route", text);
+        Assert.Equal("Bar = raw", MacServices.Printers.PrinterRules);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public void Phone_pairing_shows_the_key_and_replaces_it()
+    {
+        var window = new PhonePrintingWindow();
+        window.Show();
+        var key = MacServices.Pairing.CurrentKey;
+        var shown = MacTestApp.Find<TextBox>(window).Single(box => box.Text == key);
+
+        MacTestApp.Click(window, "Replace Key…");
+        var (dialog, text) = MacTestApp.Dialog(window);
+        Assert.Contains("Replace the pairing key?", text);
+        MacTestApp.Click(dialog, "Replace Key");
+
+        Assert.NotEqual(key, MacServices.Pairing.CurrentKey);
+        Assert.Equal(MacServices.Pairing.CurrentKey, shown.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Main_window_gives_identity_and_the_bridge_only_to_its_own_pages()
+    {
+        var window = new MainWindow();
+        var native = window.Browser.JavascriptObjects["__obbeRoNative"];
+        Assert.IsType<ObbeRoBridge>(native.Target);
+
+        window.Browser.Address = "https://pos.till.example/pos";
+        Dispatcher.UIThread.RunJobs();
+        var frame = window.Browser.Cef!.GetMainFrame()!;
+        Assert.Contains(frame.Scripts, script => script.Contains("window.obbero"));
+        Assert.Equal(App.Version, frame.Request!.GetHeaderMap()[IdentityHeaders.VersionHeader]);
+        Assert.Equal("answer", await native.Handler!(() => "answer"));
+
+        window.Browser.Address = "https://other.example/";
+        Dispatcher.UIThread.RunJobs();
+        frame = window.Browser.Cef!.GetMainFrame()!;
+        Assert.Empty(frame.Scripts);
+        Assert.Empty(frame.Request!.GetHeaderMap());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => native.Handler!(() => "answer"));
+    }
+}
