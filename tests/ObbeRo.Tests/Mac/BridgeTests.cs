@@ -26,7 +26,7 @@ public class BridgeTests
             using var bytes = new MemoryStream();
             client.GetStream().CopyTo(bytes);
             return bytes.ToArray();
-        }));
+        }).WaitAsync(TimeSpan.FromSeconds(30)));
     }
 
     private static ObbeRoBridge Bridge(out MainWindow window)
