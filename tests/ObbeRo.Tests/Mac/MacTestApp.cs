@@ -18,6 +18,8 @@ public static class MacTestApp
     {
         var home = Directory.CreateTempSubdirectory("obbero-mac-").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
+        // The diagnostics log goes to the application-data folder, which must exist to be named.
+        Directory.CreateDirectory(Path.Combine(home, ".config"));
         MacServices.ReadIdentity();
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
