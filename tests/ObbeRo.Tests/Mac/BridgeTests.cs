@@ -11,6 +11,8 @@ using Xunit;
 
 namespace ObbeRo.Tests.Mac;
 
+// One collection: the Mac app's services are shared by every window.
+[Collection("Mac app")]
 public class BridgeTests
 {
     /// <summary>A printer rule that points "Bar" at a listener on loopback; the bytes it is sent.</summary>

@@ -12,6 +12,7 @@ using Xunit;
 
 namespace ObbeRo.Tests.Mac;
 
+[Collection("Mac app")]
 public class WindowTests
 {
     [AvaloniaFact]
