@@ -41,7 +41,7 @@ public class BridgeTests
     private static readonly Company Shop = new() { Name = "Corner Cafe", Address = "1 Main Street", TIN = "100200300" };
 
     [AvaloniaFact]
-    public async Task Bills_and_kitchen_tickets_reach_the_rule_printer_as_an_escpos_raster()
+    public async Task BillsAndKitchenTicketsReachTheRulePrinterAsAnEscposRaster()
     {
         var bridge = Bridge(out _);
         var bill = new BillPrint
@@ -73,7 +73,7 @@ public class BridgeTests
     }
 
     [AvaloniaFact]
-    public async Task An_empty_bill_request_is_refused_with_its_own_message()
+    public async Task AnEmptyBillRequestIsRefusedWithItsOwnMessage()
     {
         var bridge = Bridge(out var window);
         var answer = bridge.PrintBillJson(string.Empty);
@@ -84,7 +84,7 @@ public class BridgeTests
     }
 
     [AvaloniaFact]
-    public async Task The_cash_drawer_opens_only_on_a_direct_printer()
+    public async Task TheCashDrawerOpensOnlyOnADirectPrinter()
     {
         var bridge = Bridge(out _);
         var (listener, received) = Printer();

@@ -29,7 +29,7 @@ public class RenderedPrintHostTests
     }
 
     [Fact]
-    public async Task Each_route_gets_its_own_form_of_the_receipt()
+    public async Task EachRouteGetsItsOwnFormOfTheReceipt()
     {
         var folder = Directory.CreateTempSubdirectory("obbero-host-").FullName;
         var printers = new PrintConfiguration(new JsonFileSettingsStore(Path.Combine(folder, "settings.json")), new Facts(), "Save as PDF")

@@ -16,7 +16,7 @@ namespace ObbeRo.Tests.Mac;
 public class WindowTests
 {
     [AvaloniaFact]
-    public void Settings_saves_address_till_name_and_start_mode_and_refuses_a_foreign_address()
+    public void SettingsSavesAddressTillNameAndStartModeAndRefusesAForeignAddress()
     {
         var main = new MainWindow();
         main.Show();
@@ -46,7 +46,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public void Printers_window_refuses_a_rule_it_cannot_read()
+    public void PrintersWindowRefusesARuleItCannotRead()
     {
         MacServices.Printers.PrinterRules = "Bar = raw";
         var window = new PrintersWindow(network: true, usb: false);
@@ -60,7 +60,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public void Phone_pairing_shows_the_key_and_replaces_it()
+    public void PhonePairingShowsTheKeyAndReplacesIt()
     {
         var window = new PhonePrintingWindow();
         window.Show();
@@ -77,7 +77,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task Main_window_gives_identity_and_the_bridge_only_to_its_own_pages()
+    public async Task MainWindowGivesIdentityAndTheBridgeOnlyToItsOwnPages()
     {
         var window = new MainWindow();
         var native = window.Browser.JavascriptObjects["__obbeRoNative"];
