@@ -21,14 +21,6 @@ namespace CefSharp
 
     public interface IWebBrowser
     {
-        ILifeSpanHandler LifeSpanHandler { get; set; }
-        IJsDialogHandler JsDialogHandler { get; set; }
-        IContextMenuHandler MenuHandler { get; set; }
-        ILoadHandler LoadHandler { get; set; }
-        IKeyboardHandler KeyboardHandler { get; set; }
-        IRequestHandler RequestHandler { get; set; }
-        IFindHandler FindHandler { get; set; }
-        IJavascriptObjectRepository JavascriptObjectRepository { get; }
         void Load(string url);
     }
 
@@ -54,9 +46,9 @@ namespace CefSharp
         {
         }
 
-        public static void LoadHtml(this IWebBrowser browser, string html, bool base64Encode = false)
+        public static void LoadHtml(this IWebBrowser browser, string html)
         {
-            browser.Load(new Web.HtmlString(html, base64Encode).ToDataUriString());
+            browser.Load(new Web.HtmlString(html).ToDataUriString());
         }
 
         public static void Find(this IWebBrowser browser, string searchText, bool forward, bool matchCase, bool findNext)
@@ -127,7 +119,6 @@ namespace CefSharp
 
     public enum WindowOpenDisposition
     {
-        Unknown
     }
 
     public interface ILifeSpanHandler
@@ -140,13 +131,11 @@ namespace CefSharp
 
     public enum CefMenuCommand
     {
-        NotFound = -1
     }
 
     [Flags]
     public enum CefEventFlags
     {
-        None = 0,
         ShiftDown = 1 << 1,
         ControlDown = 1 << 2,
         AltDown = 1 << 3
@@ -155,7 +144,6 @@ namespace CefSharp
     [Flags]
     public enum ContextMenuEditState
     {
-        None = 0,
         CanCut = 1 << 2,
         CanCopy = 1 << 3,
         CanPaste = 1 << 4
@@ -188,7 +176,6 @@ namespace CefSharp
 
     public enum CefErrorCode
     {
-        Aborted = -3
     }
 
     public class FrameLoadStartEventArgs : EventArgs
@@ -201,13 +188,6 @@ namespace CefSharp
 
     public class LoadErrorEventArgs : EventArgs
     {
-        public LoadErrorEventArgs(IFrame frame, CefErrorCode errorCode, string failedUrl)
-        {
-            Frame = frame;
-            ErrorCode = errorCode;
-            FailedUrl = failedUrl;
-        }
-
         public IFrame Frame { get; }
         public CefErrorCode ErrorCode { get; }
         public string FailedUrl { get; }
@@ -233,9 +213,7 @@ namespace CefSharp
 
     public enum KeyType
     {
-        RawKeyDown,
-        KeyUp,
-        Char
+        RawKeyDown
     }
 
     public interface IKeyboardHandler
@@ -251,8 +229,7 @@ namespace CefSharp
 
     public enum CefJsDialogType
     {
-        Alert = 0,
-        Confirm,
+        Confirm = 1,
         Prompt
     }
 
@@ -317,10 +294,6 @@ namespace CefSharp.Structs
 {
     public struct Rect
     {
-        public int X { get; }
-        public int Y { get; }
-        public int Width { get; }
-        public int Height { get; }
     }
 }
 
@@ -329,19 +302,15 @@ namespace CefSharp.Web
     public class HtmlString
     {
         private readonly string html;
-        private readonly bool base64Encode;
 
-        public HtmlString(string html, bool base64Encode = false)
+        public HtmlString(string html)
         {
             this.html = html;
-            this.base64Encode = base64Encode;
         }
 
         public string ToDataUriString()
         {
-            return base64Encode
-                ? "data:text/html;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(html))
-                : "data:text/html," + Uri.EscapeDataString(html);
+            return "data:text/html," + Uri.EscapeDataString(html);
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for CefSharp's WinForms and OffScreen browsers, which are not served here: the members
 // the Windows app calls and nothing more. The WinForms control is an empty panel that keeps its
-// address and handlers; no page is loaded or shown, and the offscreen browser writes no PDF.
+// handlers; no page is loaded or shown, and the offscreen browser writes no PDF.
 using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -12,11 +12,9 @@ namespace CefSharp.WinForms
     {
         public ChromiumWebBrowser(string address)
         {
-            Address = address;
             Dock = DockStyle.Fill;
         }
 
-        public string Address { get; private set; }
         public ILifeSpanHandler LifeSpanHandler { get; set; }
         public IJsDialogHandler JsDialogHandler { get; set; }
         public IContextMenuHandler MenuHandler { get; set; }
@@ -30,7 +28,6 @@ namespace CefSharp.WinForms
 
         public void Load(string url)
         {
-            Address = url;
             LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(false));
         }
 
