@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using ObbeRo.Core.Printing;
+using Printing.Classes.Print.Network;
 
 namespace Printing.Classes.Print;
 
@@ -20,23 +20,20 @@ internal static class MonochromePageImage
     {
         if (source == null) throw new ArgumentNullException(nameof(source));
         int width = source.Width, height = source.Height;
+        int[] tones = BitmapTones.Read(source);
         var result = new Bitmap(width, height, PixelFormat.Format1bppIndexed);
         result.SetResolution(source.HorizontalResolution, source.VerticalResolution);
-        BitmapData from = source.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         BitmapData to = result.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
         try
         {
-            var pixels = new byte[width * 4];
             var bits = new byte[to.Stride];
             for (int y = 0; y < height; y++)
             {
-                Marshal.Copy(IntPtr.Add(from.Scan0, y * from.Stride), pixels, 0, pixels.Length);
                 Array.Clear(bits);
                 for (int x = 0; x < width; x++)
                 {
-                    int i = x * 4;
-                    // B, G, R, A in memory; a set bit is palette index 1, white.
-                    if (EscPos.Tone(pixels[i + 2], pixels[i + 1], pixels[i], pixels[i + 3]) >= 128)
+                    // A set bit is palette index 1, white.
+                    if (tones[y * width + x] >= 128)
                         bits[x >> 3] |= (byte)(0x80 >> (x & 7));
                 }
                 Marshal.Copy(bits, 0, IntPtr.Add(to.Scan0, y * to.Stride), bits.Length);
@@ -44,7 +41,6 @@ internal static class MonochromePageImage
         }
         finally
         {
-            source.UnlockBits(from);
             result.UnlockBits(to);
         }
         return result;

@@ -18,7 +18,7 @@ internal static class BitmapTones
         return EscPos.EncodeRaster(Read(bitmap), bitmap.Width, bitmap.Height, 128, 160);
     }
 
-    private static int[] Read(Bitmap bitmap)
+    internal static int[] Read(Bitmap bitmap)
     {
         int width = bitmap.Width, height = bitmap.Height;
         var tones = new int[width * height];
