@@ -8,7 +8,7 @@ namespace ObbeRo
 {
     /// <summary>
     /// The settings AppSettings keeps: the address the app opens, this till's name, how the window
-    /// starts and whether the remote print server runs.
+    /// starts, whether the remote print server runs and the POS receipt's print size.
     /// </summary>
     public class SettingsForm : GARNOTIAForm
     {
@@ -16,6 +16,9 @@ namespace ObbeRo
         private readonly TextBox workStationBox = new TextBox();
         private readonly ComboBox startModeBox = new ComboBox();
         private readonly CheckBox remotePrintingBox = new CheckBox();
+        // -1 is the receipt printing's "no limit".
+        private readonly NumericUpDown posPrintHeightBox = new NumericUpDown { Minimum = -1, Maximum = 100000 };
+        private readonly NumericUpDown posPrintWidthBox = new NumericUpDown { Minimum = -1, Maximum = 100000 };
 
         public SettingsForm()
         {
@@ -61,10 +64,12 @@ namespace ObbeRo
             remotePrintingBox.Text = "Enable Remote Print Server";
             remotePrintingBox.AutoSize = true;
             PhonePrintingForm.AddFieldRow(layout, "Phones and other computers", remotePrintingBox);
+            PhonePrintingForm.AddFieldRow(layout, "POS print height", posPrintHeightBox);
+            PhonePrintingForm.AddFieldRow(layout, "POS print width", posPrintWidthBox);
 
             PhonePrintingForm.AddFieldRow(layout, "", new Label
             {
-                Text = "Start mode and the print server change when GARNOTIA restarts.",
+                Text = "Start mode and the print server change when GARNOTIA restarts. A print size of -1 has no limit.",
                 AutoSize = true,
                 ForeColor = Color.FromArgb(110, 110, 110)
             });
@@ -96,13 +101,15 @@ namespace ObbeRo
             // treats it.
             startModeBox.SelectedItem = AppSettings.startMode == "Fullscreen" ? "Fullscreen" : "Normal";
             remotePrintingBox.Checked = AppSettings.enableRemotePrinting == "1";
+            posPrintHeightBox.Value = Math.Max(-1, AppSettings.POSPrintHeight);
+            posPrintWidthBox.Value = Math.Max(-1, AppSettings.POSPrintWidth);
         }
 
         private void SaveButton_Click(object sender, EventArgs e)
         {
             if (!MasterUri.TryNormalize(addressBox.Text, out var address) || address == null)
             {
-                MessageBox.Show("The address must be on till.example or one of its subdomains, for example https://apps.till.example.\r\n\r\nAddresses on this machine, such as http://localhost:3000, are also allowed so a local build can be tested.",
+                MessageBox.Show("The address must be on till.example, service.example or one of their subdomains, for example https://apps.till.example.\r\n\r\nAddresses on this machine, such as http://localhost:3000, are also allowed so a local build can be tested.",
                     "Address not allowed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 addressBox.Focus();
                 return;
@@ -121,6 +128,8 @@ namespace ObbeRo
             AppSettings.workStation = workStationBox.Text.Trim();
             AppSettings.startMode = (string)startModeBox.SelectedItem;
             AppSettings.enableRemotePrinting = remotePrintingBox.Checked ? "1" : "0";
+            AppSettings.POSPrintHeight = (int)posPrintHeightBox.Value;
+            AppSettings.POSPrintWidth = (int)posPrintWidthBox.Value;
             DialogResult = DialogResult.OK;
         }
     }

@@ -1,13 +1,14 @@
 namespace ObbeRo.Core.Browser;
 
 /// <summary>
-/// Which addresses are the GARNOTIA system: https on till.example or one of its subdomains, or any
-/// address on this machine (http or https), so a local build can be tested. Only these may be set
-/// as the home address, and only pages from them receive the machine's identity and the bridge.
+/// Which addresses are the GARNOTIA system: https on till.example, on service.example (where the Mac
+/// app's default address is) or on one of their subdomains, or any address on this machine (http or
+/// https), so a local build can be tested. Only these may be set as the home address, and only pages
+/// from them receive the machine's identity and the bridge.
 /// </summary>
 public static class MasterUri
 {
-    const string Domain = "till.example";
+    static readonly string[] Domains = ["till.example", "service.example"];
 
     /// <summary>Whether a page at this address is one of ours.</summary>
     public static bool ReceivesIdentity(string? url) =>
@@ -39,6 +40,6 @@ public static class MasterUri
         var host = uri.IdnHost.TrimEnd('.');
         return uri.Scheme == Uri.UriSchemeHttps
                && uri.UserInfo.Length == 0
-               && (host.Equals(Domain, StringComparison.OrdinalIgnoreCase) || host.EndsWith("." + Domain, StringComparison.OrdinalIgnoreCase));
+               && Domains.Any(domain => host.Equals(domain, StringComparison.OrdinalIgnoreCase) || host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase));
     }
 }

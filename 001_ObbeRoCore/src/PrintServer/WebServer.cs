@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace ObbeRo.Core.PrintServer;
@@ -15,7 +16,7 @@ public static class WebServer
 {
     public const int PhonePort = 9992;
 
-    /// <summary>No file names the browser's port; 9991, next to the phone port, is chosen here and only here.</summary>
+    /// <summary>The port this machine's own browser prints on, next to the phone port.</summary>
     public const int BrowserPort = 9991;
 
     /// <summary>Why the browser's port could not be had when the server was last built. Null when it was.</summary>
@@ -32,6 +33,8 @@ public static class WebServer
     {
         var builder = WebApplication.CreateBuilder();
         builder.Logging.ClearProviders();
+        // The app the server runs in keeps the process's signals: a SIGTERM ends it, server and all.
+        builder.Services.AddSingleton<IHostLifetime, AppOwnedLifetime>();
         builder.Services.AddCors(options => options.AddPolicy("AllowAll", policy => policy.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader()));
 
         BrowserPortUnavailable = Probe(BrowserPort);
@@ -43,6 +46,12 @@ public static class WebServer
             if (browserPortFree) kestrel.Listen(IPAddress.Loopback, BrowserPort);
         });
         return builder.Build();
+    }
+
+    sealed class AppOwnedLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     /// <summary>Null when the loopback port can be bound, else the reason it cannot.</summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using ObbeRo.Core.Models;
 using ObbeRo.Core.PrintServer;
@@ -59,9 +60,21 @@ namespace ObbeRo.Services
                 return PrintUtils.PrintOrder(orderPrint);
             }
 
+            /// <summary>
+            /// A drawer kick that cannot be delivered becomes false, so a bill that printed is not
+            /// answered as failed and sent again.
+            /// </summary>
             public bool OpenCashDrawer(string printerName)
             {
-                return PrintingServices.OpenCashDrawer(printerName);
+                try
+                {
+                    return PrintingServices.OpenCashDrawer(printerName);
+                }
+                catch (Exception exception)
+                {
+                    Diagnostic.Note("cash drawer", $"printer={printerName} | {exception.Message}");
+                    return false;
+                }
             }
         }
     }

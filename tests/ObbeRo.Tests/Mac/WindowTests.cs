@@ -23,6 +23,14 @@ public class WindowTests
         var settings = new SettingsWindow(main);
         settings.Show();
         var boxes = MacTestApp.Find<TextBox>(settings);
+        boxes[1].Text = "Till 1";
+        MacTestApp.Click(settings, "Save");
+        // A fresh install saves the default address it shows.
+        Assert.Equal(MacSettings.DefaultMasterUri, (string?)JObject.Parse(File.ReadAllText(MacPaths.SettingsFile))["URI"]);
+
+        settings = new SettingsWindow(main);
+        settings.Show();
+        boxes = MacTestApp.Find<TextBox>(settings);
         boxes[0].Text = "https://evil.example/";
         boxes[1].Text = " Till 7 ";
         MacTestApp.Click(settings, "Save");
