@@ -493,7 +493,7 @@ public enum ReceiptTemplateClass
     Thermal80Mm = 1,
     FullPage = 2,
     KitchenTicket = 3,
-    // The other names the parts use for the same two forms.
+    // Other names for the same two forms.
     Thermal = Thermal80Mm,
     ThermalReceipt = Thermal80Mm,
     FiscalReceipt = Thermal80Mm,

@@ -9,7 +9,6 @@ namespace ObbeRo.Core.Browser;
 /// </summary>
 public sealed class IdentityHeaders(string version, IMachineIdentity identity)
 {
-    // No file names the headers; these plain names are chosen here and only here.
     public const string VersionHeader = "X-App-Version";
     public const string InstallationIdHeader = "X-Installation-Id";
     public const string MachineIdHeader = "X-Machine-Id";

@@ -1,8 +1,8 @@
 namespace ObbeRo.Core.Identity;
 
 /// <summary>
-/// The shape of an installation id. No file names one; a lower-case GUID ("D" format) is chosen here and
-/// only here: plain ASCII with no spaces, so it passes through a command line and the registry as-is.
+/// The shape of an installation id: a lower-case GUID ("D" format), plain ASCII with no spaces, so it
+/// passes through a command line and the registry as-is.
 /// </summary>
 public static class InstallationIdFormat
 {

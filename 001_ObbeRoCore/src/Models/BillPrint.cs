@@ -111,8 +111,7 @@ public class Company
     public string? Email { get; set; }
 }
 
-/// <summary>How a bill was settled. The numbers are in no file: Cash first, then the order the
-/// printing code names them in.</summary>
+/// <summary>How a bill was settled: Cash first, then the order the printing code names them in.</summary>
 public enum PaymentMethodClassification
 {
     Cash,

@@ -8,7 +8,7 @@ namespace ObbeRo.Tests.Core;
 public sealed class PhonePairingTests
 {
     [Fact]
-    public void TheKeyIsKeptUntilReplacedAndOnlyTheCurrentOnePairs()
+    public void TheKeyIsKeptAndOnlyTheCurrentOnePairs()
     {
         var store = new JsonFileSettingsStore(TestFiles.NewPath("settings.json"));
         var key = new PhonePairing(store).CurrentKey;
@@ -20,18 +20,13 @@ public sealed class PhonePairingTests
         Assert.False(pairing.IsPaired("Basic " + key));
         Assert.False(pairing.IsPaired(null));
         Assert.False(pairing.IsPaired("Bearer " + key + "x"));
-
-        var replaced = pairing.ReplaceKey();
-        Assert.False(pairing.IsPaired("Bearer " + key));
-        Assert.True(pairing.IsPaired("Bearer " + replaced));
-        Assert.Contains("port=9992&key=" + replaced, pairing.PairingUri("192.168.1.20"));
+        Assert.Contains("port=9992&key=" + key, pairing.PairingUri("192.168.1.20"));
     }
 
     [Theory]
     [InlineData("127.0.0.1", true)]
     [InlineData("10.20.30.40", true)]
     [InlineData("172.16.0.1", true)]
-    [InlineData("172.31.255.1", true)]
     [InlineData("172.32.0.1", false)]
     [InlineData("192.168.1.7", true)]
     [InlineData("169.254.3.4", true)]

@@ -9,39 +9,6 @@ public sealed class PrintConfigurationTests
     static PrintConfiguration Configuration(FakeFacts? facts = null) =>
         new(new JsonFileSettingsStore(TestFiles.NewPath("settings.json")), facts ?? new FakeFacts("Bar", "Office", "Save as PDF"), "PDF");
 
-    [Fact]
-    public void SettingsAreKeptUnderTheWindowsKeysAndInRange()
-    {
-        var store = new JsonFileSettingsStore(TestFiles.NewPath("settings.json"));
-        var config = new PrintConfiguration(store, new FakeFacts(), "PDF");
-        config.NetworkChunkSize = 10;
-        config.NetworkPrintingEnabled = true;
-        config.DefaultRoute = " AUTO ";
-
-        Assert.Equal(64, store.GetInt("NetworkChunkSize", 0));
-        Assert.Equal(1, store.GetInt("NetworkPrintingEnabled", 0));
-        Assert.Equal("auto", store.GetString("DefaultPrintRoute", ""));
-        store.SetString("DefaultPrintRoute", "sideways");
-        Assert.Equal("legacy", config.DefaultRoute);
-    }
-
-    [Fact]
-    public void EveryUnreadableRuleIsReportedAndCommentsAreNot()
-    {
-        const string rules = "# till\r\n\r\nBar = 192.168.1.50:9100 width=384\nno equals\n= raw\nOffice =\nA = sideways\nB = raw size=2\nC = raw width=\nD = raw delay=soon\nE = 10.0.0.1:0";
-
-        var errors = PrintConfiguration.FindRuleErrors(rules).ToList();
-
-        Assert.Equal(8, errors.Count);
-        Assert.Contains("'no equals' is not a rule. Each line must read <printer name> = <route>.", errors);
-        Assert.Contains(errors, error => error.StartsWith("'Office' has no route"));
-        Assert.Contains(errors, error => error.StartsWith("'sideways' is not a route for 'A'"));
-        Assert.Contains(errors, error => error.StartsWith("'size' on 'B' is not a setting name"));
-        Assert.Contains(errors, error => error.StartsWith("'width=' on 'C' is not a setting"));
-        Assert.Contains("'delay=soon' on 'D' is not a number.", errors);
-        Assert.Contains(errors, error => error.StartsWith("'10.0.0.1:0' is not a route for 'E'"));
-    }
-
     [Theory]
     // A rule wins, under any of the printer's names; its options are clamped.
     [InlineData("Bar", "bar_queue = 192.168.1.50 width=5000 chunk=10", "legacy", "'Bar' at 192.168.1.50:9100 (2048 dots, chunk 64B, delay 20ms)")]

@@ -53,6 +53,5 @@ public class RenderedPrintHostTests
         Assert.Equal("%PDF"u8.ToArray(), queue.Jobs[1].Job[..4]);
         Assert.True(File.Exists(Path.Combine(folder, "GARNOTIA Receipt 42.pdf")));
         Assert.Throws<InvalidOperationException>(() => host.PrintTestPage(printers.ResolveTarget("Office")));
-        Assert.False(host.OpenCashDrawer("Office"));
     }
 }

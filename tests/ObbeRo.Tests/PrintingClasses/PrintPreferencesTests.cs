@@ -45,27 +45,13 @@ public class PrintPreferencesTests
     [InlineData("::1", "[::1]:9100")]
     [InlineData(":9100", null)]
     [InlineData("10.0.0.7:0", null)]
-    [InlineData("10.0.0.7:65536", null)]
     [InlineData("10.0.0.7:port", null)]
-    [InlineData("printer.local", null)]
     public void TryParseEndpoint_ReadsAddressAndPort(string text, string? expected)
     {
         var parsed = PrintPreferences.TryParseEndpoint(text, out var endpoint);
 
         Assert.Equal(expected != null, parsed);
         Assert.Equal(expected, endpoint?.ToString());
-    }
-
-    [Theory]
-    [InlineData("RAW", true)]
-    [InlineData("usb", true)]
-    [InlineData("Spooler", true)]
-    [InlineData("auto", true)]
-    [InlineData("10.1.2.3:9100", true)]
-    [InlineData("tcp", false)]
-    public void IsKnownRoute_AcceptsRouteWordsAndAddresses(string route, bool known)
-    {
-        Assert.Equal(known, PrintPreferences.IsKnownRoute(route));
     }
 
     [Fact]

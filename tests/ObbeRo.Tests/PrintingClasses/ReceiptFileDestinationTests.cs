@@ -4,6 +4,8 @@ using Xunit;
 
 namespace ObbeRo.Tests.PrintingClasses;
 
+// It sets XDG_CONFIG_HOME for the whole process, so it shares the Mac tests' collection, which write diagnostics there.
+[Collection("Mac app")]
 public class ReceiptFileDestinationTests
 {
     [Fact]

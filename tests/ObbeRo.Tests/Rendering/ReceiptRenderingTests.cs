@@ -143,11 +143,12 @@ public class ReceiptRenderingTests
     public void ThermalFiscalPrintsATourismTaxReceipt()
     {
         var document = Receipt("thermal-fiscal-v1", fiscal: true);
+        var withoutTax = new ThermalReceiptRasterRenderer().Render(document).HeightPoints;
         document.SchemaVersion = 2;
         document.TourismTax = new ReceiptTourismTax { Registered = true, TotalTourismTax = 300 };
         document.Lines[0].TourismTaxCategory = "TT";
 
-        Assert.True(new ThermalReceiptRasterRenderer().Render(document).HeightPoints > 300);
+        Assert.True(new ThermalReceiptRasterRenderer().Render(document).HeightPoints > withoutTax);
     }
 
     [Theory]
