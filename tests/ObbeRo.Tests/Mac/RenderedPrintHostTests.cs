@@ -6,6 +6,7 @@ using Xunit;
 
 namespace ObbeRo.Tests.Mac;
 
+[Collection("Mac app")]
 public class RenderedPrintHostTests
 {
     /// <summary>Printers of a machine with one PDF writer, "Save as PDF", and no sockets.</summary>
