@@ -26,13 +26,7 @@ namespace ObbeRo
         public PhonePrintingForm()
         {
             Text = "Phone Printing";
-            Font = new Font("Segoe UI", 9F);
-            MaximizeBox = false;
-            MinimizeBox = false;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            AutoScaleMode = AutoScaleMode.Font;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            UseDialogStyle(this);
 
             // The layout has to exist before LoadValues, which fills these controls and sets the
             // first selection.
@@ -42,14 +36,7 @@ namespace ObbeRo
 
         private void BuildLayout()
         {
-            var layout = new TableLayoutPanel
-            {
-                AutoSize = true,
-                ColumnCount = 2,
-                Padding = new Padding(14)
-            };
-            layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            var layout = NewLayout();
 
             AddFullWidthRow(layout, NewLabel("Phones on this network print through this computer. In GARNOTIA on the phone,\r\nchoose to pair a printer and scan this code."));
 
@@ -81,14 +68,7 @@ namespace ObbeRo
             closeButton.DialogResult = DialogResult.OK;
             CancelButton = closeButton;
 
-            var buttons = new FlowLayoutPanel
-            {
-                AutoSize = true,
-                Margin = new Padding(0, 10, 0, 0)
-            };
-            buttons.Controls.Add(newKeyButton);
-            buttons.Controls.Add(closeButton);
-            AddFullWidthRow(layout, buttons);
+            AddFullWidthRow(layout, NewButtonRow(newKeyButton, closeButton));
 
             Controls.Add(layout);
         }
@@ -191,6 +171,47 @@ namespace ObbeRo
             // follow the new key.
             PrintingServerService.Pairing.ReplaceKey();
             ShowPairing();
+        }
+
+        /// <summary>
+        /// The fixed dialog that sizes itself to its layout, which this form and SettingsForm both are.
+        /// </summary>
+        internal static void UseDialogStyle(Form form)
+        {
+            form.Font = new Font("Segoe UI", 9F);
+            form.MaximizeBox = false;
+            form.MinimizeBox = false;
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.AutoScaleMode = AutoScaleMode.Font;
+            form.AutoSize = true;
+            form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+        }
+
+        /// <summary>
+        /// Two auto-sized columns: captions on the left, inputs on the right.
+        /// </summary>
+        internal static TableLayoutPanel NewLayout()
+        {
+            var layout = new TableLayoutPanel
+            {
+                AutoSize = true,
+                ColumnCount = 2,
+                Padding = new Padding(14)
+            };
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            return layout;
+        }
+
+        internal static FlowLayoutPanel NewButtonRow(params Button[] buttons)
+        {
+            var row = new FlowLayoutPanel
+            {
+                AutoSize = true,
+                Margin = new Padding(0, 10, 0, 0)
+            };
+            row.Controls.AddRange(buttons);
+            return row;
         }
 
         private static void AddFullWidthRow(TableLayoutPanel layout, Control control)

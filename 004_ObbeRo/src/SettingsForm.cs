@@ -23,13 +23,7 @@ namespace ObbeRo
         public SettingsForm()
         {
             Text = "Settings";
-            Font = new Font("Segoe UI", 9F);
-            MaximizeBox = false;
-            MinimizeBox = false;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            AutoScaleMode = AutoScaleMode.Font;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            PhonePrintingForm.UseDialogStyle(this);
 
             BuildLayout();
             LoadValues();
@@ -42,14 +36,7 @@ namespace ObbeRo
 
         private void BuildLayout()
         {
-            var layout = new TableLayoutPanel
-            {
-                AutoSize = true,
-                ColumnCount = 2,
-                Padding = new Padding(14)
-            };
-            layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            var layout = PhonePrintingForm.NewLayout();
 
             addressBox.Width = 320;
             PhonePrintingForm.AddFieldRow(layout, "Address", addressBox);
@@ -81,14 +68,7 @@ namespace ObbeRo
             AcceptButton = saveButton;
             CancelButton = cancelButton;
 
-            var buttons = new FlowLayoutPanel
-            {
-                AutoSize = true,
-                Margin = new Padding(0, 10, 0, 0)
-            };
-            buttons.Controls.Add(saveButton);
-            buttons.Controls.Add(cancelButton);
-            layout.Controls.Add(buttons, 1, layout.RowCount);
+            layout.Controls.Add(PhonePrintingForm.NewButtonRow(saveButton, cancelButton), 1, layout.RowCount);
 
             Controls.Add(layout);
         }
