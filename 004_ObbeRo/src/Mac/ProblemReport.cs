@@ -71,13 +71,28 @@ internal static class ProblemReport
                 .Take(3);
 
             string? notice = File.Exists(LastUnhandledFile) ? File.ReadAllText(LastUnhandledFile) : null;
-            File.Delete(LastUnhandledFile);
 
             foreach (FileInfo crash in reports)
             {
-                Send("crash",
-                    notice is null ? Summarise(crash) : $"{Summarise(crash)}\n{notice}");
+                string summary;
+                try
+                {
+                    summary = Summarise(crash);
+                }
+                catch (Exception error)
+                {
+                    // A truncated report still tells of a crash, and the ones after it are still sent.
+                    summary = $"{crash.Name}: {error.Message}";
+                }
+
+                Send("crash", notice is null ? summary : $"{summary}\n{notice}");
                 notice = null;
+            }
+
+            // A notice with no crash report to ride along with waits for the next one.
+            if (notice is null)
+            {
+                File.Delete(LastUnhandledFile);
             }
         }
         catch (Exception error)

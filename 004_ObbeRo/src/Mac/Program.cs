@@ -71,7 +71,6 @@ internal static class Program
         List<KeyValuePair<string, string>> flags = [
             new("disable-extensions", "1"),
             new("disable-plugins", "1"),
-            new("disable-web-security", "1"),
             new("disable-speech-api", "1"),
             new("disable-site-isolation-trials", "1"),
             new("disable-webgl", "1"),
@@ -87,6 +86,8 @@ internal static class Program
         {
             // Development builds avoid Keychain prompts.
             flags.Add(new("use-mock-keychain", "1"));
+            // Development builds only: pages may read across origins.
+            flags.Add(new("disable-web-security", "1"));
         }
 
         string? debuggingPort = Environment.GetEnvironmentVariable("OBBERO_REMOTE_DEBUGGING_PORT");

@@ -28,7 +28,8 @@ namespace ObbeRo.includes
             get { return _masterURI; }
             set
             {
-                Registry.CurrentUser.CreateSubKey(subKeyName).SetValue("URI", value);
+                using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                key.SetValue("URI", value);
                 _masterURI = value;
             }
         }
@@ -38,7 +39,8 @@ namespace ObbeRo.includes
             get { return _startMode; }
             set
             {
-                Registry.CurrentUser.CreateSubKey(subKeyName).SetValue("StartMode", value);
+                using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                key.SetValue("StartMode", value);
                 _startMode = value;
             }
         }
@@ -48,7 +50,8 @@ namespace ObbeRo.includes
             get { return _enableRemotePriting; }
             set
             {
-                Registry.CurrentUser.CreateSubKey(subKeyName).SetValue("EnableRemotePrinting", value);
+                using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                key.SetValue("EnableRemotePrinting", value);
                 _enableRemotePriting = value;
             }
         }
@@ -58,7 +61,8 @@ namespace ObbeRo.includes
             get { return _posPrintPageHeight; }
             set
             {
-                Registry.CurrentUser.CreateSubKey(subKeyName).SetValue("POSPrintHeight", value);
+                using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                key.SetValue("POSPrintHeight", value);
                 _posPrintPageHeight = value;
             }
         }
@@ -67,7 +71,8 @@ namespace ObbeRo.includes
             get { return _posPrintPageWidth; }
             set
             {
-                Registry.CurrentUser.CreateSubKey(subKeyName).SetValue("POSPrintWidth", value);
+                using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                key.SetValue("POSPrintWidth", value);
                 _posPrintPageWidth = value;
             }
         }
@@ -77,7 +82,8 @@ namespace ObbeRo.includes
             get { return _workStation; }
             set
             {
-                Registry.CurrentUser.CreateSubKey(subKeyName).SetValue("WorkStation", value);
+                using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                key.SetValue("WorkStation", value);
                 _workStation = value;
             }
         }
@@ -90,7 +96,8 @@ namespace ObbeRo.includes
             {
                 // A null value is stored as an empty string, which ReadBounds turns back into
                 // null.
-                Registry.CurrentUser.CreateSubKey(subKeyName).SetValue(
+                using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                key.SetValue(
                     "WindowBounds",
                     value.HasValue ? $"{value.Value.X},{value.Value.Y},{value.Value.Width},{value.Value.Height}" : ""
                 );
@@ -103,7 +110,8 @@ namespace ObbeRo.includes
             get { return _windowMaximized; }
             set
             {
-                Registry.CurrentUser.CreateSubKey(subKeyName).SetValue("WindowMaximized", value ? "1" : "0");
+                using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                key.SetValue("WindowMaximized", value ? "1" : "0");
                 _windowMaximized = value;
             }
         }
@@ -140,7 +148,7 @@ namespace ObbeRo.includes
             {
                 // OpenSubKey returns null when the key does not exist. The following GetValue then
                 // throws NullReferenceException, which the first catch handles.
-                var registryKey = Registry.CurrentUser.OpenSubKey(subKeyName);
+                using var registryKey = Registry.CurrentUser.OpenSubKey(subKeyName);
                 _masterURI = (string)registryKey.GetValue("URI");
                 _startMode = (string)registryKey.GetValue("StartMode");
                 _enableRemotePriting = registryKey.GetValue("EnableRemotePrinting") as string ?? "0";

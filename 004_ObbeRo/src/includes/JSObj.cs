@@ -112,14 +112,19 @@ namespace ObbeRo.includes
 
         public void ToolStripBG(int r, int g, int b)
         {
-            ((GARNOTIA)ParentBox).mainMenuStrip.BackColor = Color.FromArgb(r, g, b);
+            ParentBox.Invoke(new Action(() =>
+            {
+                ((GARNOTIA)ParentBox).mainMenuStrip.BackColor = Color.FromArgb(r, g, b);
+            }));
         }
 
         public void ToolStripColor(int r, int g, int b)
         {
-            ((GARNOTIA)ParentBox).mainMenuStrip.ForeColor = Color.FromArgb(r, g, b);
-            // Each item's color is set on the UI thread, but the strip's own colors are set on the
-            // calling thread.
+            // The strip and each item are colored on the UI thread.
+            ParentBox.Invoke(new Action(() =>
+            {
+                ((GARNOTIA)ParentBox).mainMenuStrip.ForeColor = Color.FromArgb(r, g, b);
+            }));
             foreach (ToolStripMenuItem item in ((GARNOTIA)ParentBox).mainMenuStrip.Items)
             {
                 ((GARNOTIA)ParentBox).Invoke(new Action(() =>

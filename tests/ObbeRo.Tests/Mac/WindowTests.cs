@@ -85,6 +85,29 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public void FindStartsAFreshSearchWhenTheQueryIsEdited()
+    {
+        var window = new MainWindow();
+        window.Show();
+        window.Browser.Address = "data:text/plain,apple apple apple";
+        Dispatcher.UIThread.RunJobs();
+        var bar = MacTestApp.Find<FindBar>(window).Single();
+        var box = MacTestApp.Find<TextBox>(bar).Single();
+        string Count() => MacTestApp.Find<TextBlock>(bar).Single(block => block.Text?.Contains(" of ") == true).Text!;
+
+        bar.Open();
+        box.Text = "apple";
+        Dispatcher.UIThread.RunJobs();
+        bar.Next();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("2 of 3", Count());
+
+        box.Text = "APPLE";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("1 of 3", Count());
+    }
+
+    [AvaloniaFact]
     public async Task MainWindowGivesIdentityAndTheBridgeOnlyToItsOwnPages()
     {
         var window = new MainWindow();

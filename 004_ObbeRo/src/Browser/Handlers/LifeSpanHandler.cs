@@ -14,8 +14,7 @@ namespace ObbeRo.Browser.Handlers
     public class LifeSpanHandler : ILifeSpanHandler
     {
         /// <summary>
-        /// Only one loading image is tracked, so opening a second popup before the first finishes
-        /// loading replaces the reference the first popup's timer hides.
+        /// The newest popup's loading image. Each popup's timer hides its own image.
         /// </summary>
         public static PictureBox loadingPicture = new PictureBox();
 
@@ -76,6 +75,7 @@ namespace ObbeRo.Browser.Handlers
                     SizeMode = PictureBoxSizeMode.CenterImage,
                     TabStop = false
                 };
+                var popupPicture = loadingPicture;
                 // An owned form stays above its owner and is closed along with it.
                 owner.AddOwnedForm(frm);
                 frm.Controls.Add(loadingPicture);
@@ -89,15 +89,15 @@ namespace ObbeRo.Browser.Handlers
                         chromiumBrowser.Invoke(new MethodInvoker(() =>
                         {
                             Timer t = new Timer();
-                            if (loadingPicture.Visible == true)
+                            if (popupPicture.Visible == true)
                             {
                                 t.Interval = 80;
                                 t.Start();
                                 t.Tick += (b, c) =>
                                 {
                                     t.Stop();
-                                    loadingPicture.Visible = false;
-                                    loadingPicture.Dispose();
+                                    popupPicture.Visible = false;
+                                    popupPicture.Dispose();
                                 };
                             }
                         }));

@@ -47,7 +47,7 @@ internal sealed class FindBar : Border
 
         // Every keystroke starts a fresh search of the whole query, so the count always matches
         // what the box holds.
-        text.TextChanged += (_, _) => Search(findNext: true, forward: true);
+        text.TextChanged += (_, _) => Search(findNext: false, forward: true);
         text.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter)
@@ -108,7 +108,7 @@ internal sealed class FindBar : Border
         text.SelectAll();
         // Reopening with a query still in the box searches it again at once, since closing cleared
         // the highlights and the count.
-        if (!string.IsNullOrEmpty(text.Text)) Search(findNext: true, forward: true);
+        if (!string.IsNullOrEmpty(text.Text)) Search(findNext: false, forward: true);
     }
 
     public void Next() => Step(forward: true);

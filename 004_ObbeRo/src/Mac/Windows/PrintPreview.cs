@@ -22,7 +22,7 @@ internal static class PrintPreview
 		// The html is written before the window opens, so the page file exists when the preview
 		// loads it.
 		await File.WriteAllTextAsync(page, html);
-		new PrintPreviewWindow(title, file, page).ShowDialog(owner);
+		await new PrintPreviewWindow(title, file, page).ShowDialog(owner);
 		return true;
 	}
 

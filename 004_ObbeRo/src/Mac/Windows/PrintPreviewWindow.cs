@@ -82,9 +82,10 @@ internal sealed class PrintPreviewWindow : Window
         scale.TextChanged += (_, _) =>
         {
             ShowProblem(scaleDetail, Scale() is null, ScaleHint, "Write a number from 10 to 200");
-            // A redraw is queued only for a readable scale that differs from the drawn one.
-            // Retyping the same value does not lay the pages out again.
-            if (Scale() is { } value && value != drawnScale) RedrawSoon();
+            // A redraw is queued only for a readable scale that differs from the drawn one, or
+            // while a draw runs, since that draw records the scale it started with. Retyping the
+            // drawn value otherwise does not lay the pages out again.
+            if (Scale() is { } value && (value != drawnScale || drawing.CurrentCount == 0)) RedrawSoon();
             ShowPrintable();
         };
         copies.TextChanged += (_, _) => { ShowProblem(copiesDetail, Copies() is null, string.Empty, "Write a number from 1 to 99"); ShowPrintable(); };

@@ -53,19 +53,23 @@ namespace ObbeRo.includes.printing.HtmlToPDF
                 // before printing.
                 Thread.Sleep(280);
                 // Invalid file-name characters become '_'. For example, "a/b" becomes "a_b.pdf".
+                string fileName = this.PdfFileName;
                 foreach (var invalidChar in Path.GetInvalidFileNameChars())
                 {
-                    this.PdfFileName = this.PdfFileName.Replace(invalidChar, '_');
+                    fileName = fileName.Replace(invalidChar, '_');
                 }
-                this.PdfFileName = this.PdfFileName + ".pdf";
-                string path = Path.Combine(TEMPDIR,this.PdfFileName);
+                fileName = fileName + ".pdf";
+                string path = Path.Combine(TEMPDIR,fileName);
                 string baseDir = Path.GetFullPath(TEMPDIR).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 // Rejects any name whose full path would resolve outside the temp folder.
                 if (!Path.GetFullPath(path).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException("Invalid PDF file name.");
                 }
-                await browser.PrintToPdfAsync(path);
+                if (!await browser.PrintToPdfAsync(path))
+                {
+                    throw new InvalidOperationException("The PDF could not be written.");
+                }
 
                 return path;
             }
@@ -74,9 +78,8 @@ namespace ObbeRo.includes.printing.HtmlToPDF
         private string GenerateRandomName()
         {
             var random = new Random();
-            // The result looks like "24-05-17-42-000137". Only the seconds appear, so names can
-            // repeat.
-            return String.Format("{0}-000{1}", DateTime.Now.ToString("yy-MM-dd-ss"), random.Next(10, 300));
+            // The result looks like "24-05-17-09-31-42-000137", to the second.
+            return String.Format("{0}-000{1}", DateTime.Now.ToString("yy-MM-dd-HH-mm-ss"), random.Next(10, 300));
         }
     }
 }
