@@ -19,7 +19,7 @@ namespace Printing.Classes
             {
                 // Creates the key when it is missing; the new value is saved before the cached
                 // field changes.
-                RegistryKey key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                using RegistryKey key = Registry.CurrentUser.CreateSubKey(subKeyName);
                 key.SetValue("POSPrintHeight", value);
                 _posPrintPageHeight = value;
             }
@@ -30,7 +30,7 @@ namespace Printing.Classes
             get => _posPrintPageWidth;
             set
             {
-                RegistryKey key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                using RegistryKey key = Registry.CurrentUser.CreateSubKey(subKeyName);
                 key.SetValue("POSPrintWidth", value);
                 _posPrintPageWidth = value;
             }
@@ -38,12 +38,16 @@ namespace Printing.Classes
 
         internal static string workStation
         {
-            // Reads the registry every time rather than the cached field, and throws when the key
-            // or value is absent.
-            get => Registry.CurrentUser.OpenSubKey(subKeyName).GetValue("WorkStation").ToString();
+            // Reads the registry every time, and gives the cached field when the key or value is
+            // absent.
+            get
+            {
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(subKeyName);
+                return key?.GetValue("WorkStation")?.ToString() ?? _workStation;
+            }
             set
             {
-                RegistryKey key = Registry.CurrentUser.CreateSubKey(subKeyName);
+                using RegistryKey key = Registry.CurrentUser.CreateSubKey(subKeyName);
                 key.SetValue("WorkStation", value);
                 _workStation = value;
             }
@@ -59,7 +63,7 @@ namespace Printing.Classes
             {
                 // Returns null when the key does not exist; the GetValue call below then throws,
                 // and the handler catches it.
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(subKeyName);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(subKeyName);
                 object posPrintHeight;
                 object posPrintWidth;
                 object workstation;

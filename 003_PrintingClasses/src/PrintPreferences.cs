@@ -545,7 +545,8 @@ public static class PrintPreferences
         {
             // A missing key or value gives the fallback; a value that will not convert, such as
             // non-numeric text, also falls back through the catch.
-            var raw = Registry.CurrentUser.OpenSubKey(SubKeyName)?.GetValue(name);
+            using var key = Registry.CurrentUser.OpenSubKey(SubKeyName);
+            var raw = key?.GetValue(name);
             return raw == null ? fallback : Convert.ToInt32(raw, CultureInfo.InvariantCulture);
         }
         catch
@@ -560,7 +561,8 @@ public static class PrintPreferences
         {
             // Write failures are ignored, so a setter that cannot save leaves the old value in
             // place with no error.
-            Registry.CurrentUser.CreateSubKey(SubKeyName).SetValue(name, value, RegistryValueKind.DWord);
+            using var key = Registry.CurrentUser.CreateSubKey(SubKeyName);
+            key.SetValue(name, value, RegistryValueKind.DWord);
         }
         catch
         {
@@ -571,7 +573,8 @@ public static class PrintPreferences
     {
         try
         {
-            return Registry.CurrentUser.OpenSubKey(SubKeyName)?.GetValue(name)?.ToString() ?? fallback;
+            using var key = Registry.CurrentUser.OpenSubKey(SubKeyName);
+            return key?.GetValue(name)?.ToString() ?? fallback;
         }
         catch
         {
@@ -583,7 +586,8 @@ public static class PrintPreferences
     {
         try
         {
-            Registry.CurrentUser.CreateSubKey(SubKeyName).SetValue(name, value, RegistryValueKind.String);
+            using var key = Registry.CurrentUser.CreateSubKey(SubKeyName);
+            key.SetValue(name, value, RegistryValueKind.String);
         }
         catch
         {

@@ -184,6 +184,7 @@ namespace Printing.Classes {
                     billPrint.Total = billPrint.Total * -1;
                     billPrint.TotalDiscount = billPrint.TotalDiscount * -1;
                     billPrint.Taxes = billPrint.Taxes * -1;
+                    billPrint.SubTotal = billPrint.SubTotal * -1;
 
                     foreach (var bi in billPrint.BillItems) {
                         bi.Price = bi.Price * -1;
@@ -376,7 +377,7 @@ namespace Printing.Classes {
 		Footer.Summary summary = new Footer.Summary {
 		    Info = caissierStr,
 
-                    SubTotal = !(billPrint.Taxes > 0) ? null : Math.Round(billPrint.SubTotal, 2).ToString("N2"),
+                    SubTotal = billPrint.Taxes == 0 ? null : Math.Round(billPrint.SubTotal, 2).ToString("N2"),
                     TaxBreakdown = taxation_to_print,
                     Discounts = ReceiptPresentationLabels.DiscountBreakdownLine((decimal)billPrint.TotalDiscount, (decimal)billPrint.DiscountRate),
                     TotalPaid = billPrint.AmoundPaid.ToString("#,##0"),

@@ -14,12 +14,14 @@ namespace Printing.Classes {
             // Automatically gets the current executing assembly (the one containing Printing.ResourceHelper)
             Assembly assembly = Assembly.GetExecutingAssembly();
 
-            // Image.FromStream needs the stream kept open for the image's lifetime; disposing it
-            // here can make the returned image fail later.
+            // Image.FromStream needs its stream open for the image's lifetime, so the image reads
+            // from a copy that is never closed.
             using (Stream stream = assembly.GetManifestResourceStream(resourceName)) {
                 if (stream == null)
                     throw new Exception($"Resource '{resourceName}' not found. Check namespace and resource name.");
-                return Image.FromStream(stream);
+                MemoryStream copy = new MemoryStream();
+                stream.CopyTo(copy);
+                return Image.FromStream(copy);
             }
         }
 

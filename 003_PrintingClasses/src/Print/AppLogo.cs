@@ -20,11 +20,13 @@ namespace Printing.Classes.Print
         {
             try
             {
-                // The returned Image comes from a stream that is closed on return; the caller only
-                // saves it once right away.
+                // The returned Image keeps a copy of the file in memory for its lifetime, since the
+                // file's stream is closed on return.
                 using (FileStream stream = new FileStream($@"{path}\assets\logo.png", FileMode.Open, FileAccess.Read))
                 {
-                    return Image.FromStream(stream);
+                    MemoryStream copy = new MemoryStream();
+                    stream.CopyTo(copy);
+                    return Image.FromStream(copy);
                 }
             }
             catch (System.Exception ex)

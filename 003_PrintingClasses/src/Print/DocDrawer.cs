@@ -104,9 +104,9 @@ namespace Printing.Classes.Print
         {
             CurrentPosition.X = pageLeftOffset;
             CurrentPosition.Y = 0;
-            // Both sizes are integers, so this ratio is a whole number. A 300x100 logo gives 3 and
-            // a 50x14 box (50/3 = 16, minus 2). A square logo gives 1 and a 50x48 box.
-            float logoSizingHeuristicFactor = header.Logo.Width / header.Logo.Height;
+            // The ratio keeps its fraction. A 300x100 logo gives 3 and a 50x14 box (50/3 = 16,
+            // minus 2). A square logo gives 1 and a 50x48 box.
+            float logoSizingHeuristicFactor = (float)header.Logo.Width / header.Logo.Height;
             Point startPoint = CurrentPosition;
             var zoom = new Size()
             {
@@ -127,8 +127,8 @@ namespace Printing.Classes.Print
             // goToNewLine.
             goToNewLine(-1);
             CurrentPosition.X = xPosRelativeToPage;
-            SizeF businessInfoMeasurement = g.MeasureString(header.BusinessInformation, Instance().NormalFont, Document.Width);
-            g.DrawString(header.BusinessInformation, Instance().NormalFont, Instance().BlackBrush, CurrentPosition);
+            SizeF businessInfoMeasurement = g.MeasureString(header.BusinessInformation, Instance().NormalFont, Document.Width - xPosRelativeToPage);
+            g.DrawString(header.BusinessInformation, Instance().NormalFont, Instance().BlackBrush, new RectangleF(CurrentPosition, new SizeF(Document.Width - xPosRelativeToPage, businessInfoMeasurement.Height)));
             goToNewLine((int)(businessInfoMeasurement.Height));
             goToNewLine(10);
             // This thick rule runs to Document.Width + pageLeftOffset, so it keeps the page width
@@ -219,10 +219,8 @@ namespace Printing.Classes.Print
                 if (col.InFrame)
                 {
                     var targetWidth = measurement.Width < colWidth ? (int)measurement.Width : (int)colWidth;
-                    var frameBrush = Instance().BlackPen;
-                    // This changes the width of the shared BlackPen, so every later use of
-                    // BlackPen draws 3 px wide until someone sets it again.
-                    frameBrush.Width = 3;
+                    // A pen of its own, so the shared BlackPen keeps its width.
+                    using var frameBrush = new Pen(Color.Black, 3);
                     Rectangle dest = new Rectangle(CurrentPosition, new Size(targetWidth + (frameStroke * 2), (int)measurement.Height + (frameStroke * 2)));
                     if (col.AlignRight)
                     {
@@ -316,18 +314,17 @@ namespace Printing.Classes.Print
                 var row = table.Rows[rowIndex];
 
                 int rowHeight = 0;
-                // NoClip lets text overflow its cell. Once a column is not left-aligned, later
-                // columns in the same row also keep NoWrap, because cellFormat is not reset.
+                // NoClip lets text overflow its cell. A column that is not left-aligned is drawn
+                // right-aligned on one line.
                 var cellFormat = new StringFormat(StringFormatFlags.NoClip);
 
                 goToNewLine(rowsPadding);
 
                 if (row.isHeading)
                 {
-                    Pen p = Instance().BlackPen;
-                    // This sets the shared BlackPen width to 1.5 × scale, and later BlackPen users
-                    // see that width.
-                    p.Width = 1.50f * ScalingFactor;
+                    // The heading rules are 1.5 × scale wide, with a pen of their own so the shared
+                    // BlackPen keeps its width.
+                    using Pen p = new Pen(Color.Black, 1.50f * ScalingFactor);
                     // A heading row gets a double rule above it and another below, 3 px apart.
                     graphics.DrawLine(p, CurrentPosition, new Point() { X = Document.Width + pageLeftOffset, Y = CurrentPosition.Y });
                     goToNewLine(3);
@@ -336,7 +333,7 @@ namespace Printing.Classes.Print
                 }
 
                 // Heading cells use the bold family at 7 × scale, built fresh for every row.
-                Font headerFont = new Font(Instance().BoldFont.FontFamily, 7 * ScalingFactor, FontStyle.Bold);
+                using Font headerFont = new Font(Instance().BoldFont.FontFamily, 7 * ScalingFactor, FontStyle.Bold);
 
                 foreach (var col in row.Cols)
                 {
@@ -345,7 +342,7 @@ namespace Printing.Classes.Print
                     double.TryParse(col.Content, out val);
 
                     Font bodyFont = Instance().NormalFont;
-                    if (!col.alignContentLeft) cellFormat = new StringFormat(StringFormatFlags.NoWrap);
+                    cellFormat = col.alignContentLeft ? new StringFormat(StringFormatFlags.NoClip) : new StringFormat(StringFormatFlags.NoWrap) { Alignment = StringAlignment.Far };
 
                     float newCellHeight = graphics.MeasureString(col.Content, row.isHeading ? headerFont : bodyFont, (int)col.getWidth()).Height;
 
@@ -378,8 +375,7 @@ namespace Printing.Classes.Print
                 if (row.isHeading)
                 {
                     goToNewLine(-2);
-                    Pen p = Instance().BlackPen;
-                    p.Width = ScalingFactor * 1.50f;
+                    using Pen p = new Pen(Color.Black, ScalingFactor * 1.50f);
                     graphics.DrawLine(p, CurrentPosition, new Point() { X = Document.Width + pageLeftOffset, Y = CurrentPosition.Y });
                     goToNewLine(3);
                     graphics.DrawLine(p, CurrentPosition, new Point() { X = Document.Width + pageLeftOffset, Y = CurrentPosition.Y });
@@ -419,7 +415,7 @@ namespace Printing.Classes.Print
 
                 var fontSize = totalLen > 9 ? 9 : 10;
 
-                Font totalFont = new Font("Consolas", fontSize * ScalingFactor, Instance().BoldFont.Style);
+                using Font totalFont = new Font("Consolas", fontSize * ScalingFactor, Instance().BoldFont.Style);
                 var updatedTotalString = "";
 
                 if (footer.SummaryContent.SubTotal != null)
@@ -867,12 +863,12 @@ namespace Printing.Classes.Print
 
         /// <summary>
         /// Key fills the left half and value is right-aligned in the right half. Both are measured
-        /// with MediumFont but drawn with NormalFont. The cursor moves by the taller measurement.
+        /// and drawn with NormalFont. The cursor moves by the taller measurement.
         /// </summary>
         internal static void DrawKeyValuePair(string key, string value, Graphics g)
         {
-            var stringKeyMeasurement = g.MeasureString(key, Instance().MediumFont, Document.Width / 2);
-            var stringValueMeasurement = g.MeasureString(value, Instance().MediumFont, Document.Width / 2);
+            var stringKeyMeasurement = g.MeasureString(key, Instance().NormalFont, Document.Width / 2);
+            var stringValueMeasurement = g.MeasureString(value, Instance().NormalFont, Document.Width / 2);
 
             g.DrawString($"{key}", Instance().NormalFont, Instance().BlackBrush, new Rectangle(CurrentPosition, new Size()
             {
