@@ -218,7 +218,7 @@ public static class ReceiptFiscalFormatter
             OriginalReceiptNumber = Value(fiscal.OriginalReceiptNumber),
             InternalData = GroupVerificationCode(internalData),
             Signature = GroupVerificationCode(signature),
-            QrPayload = $"{fiscal.PublishedAt:ddMMyyyy}#{fiscal.PublishedAt:HHmmss}#{Value(fiscal.SdcId)}#{receiptNumber}{ebmNumberSuffix}#{internalData}#{signature}",
+            QrPayload = FormattableString.Invariant($"{fiscal.PublishedAt:ddMMyyyy}#{fiscal.PublishedAt:HHmmss}#{Value(fiscal.SdcId)}#{receiptNumber}{ebmNumberSuffix}#{internalData}#{signature}"),
             ShowVerificationQr = ReceiptFiscalPresentationPolicy.ShouldRenderQrCode(document)
         };
     }

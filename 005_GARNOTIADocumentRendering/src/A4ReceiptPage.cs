@@ -626,11 +626,11 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
     {
         _y += 11f;
 
-        // Measures both footer columns first so the whole footer, the 26pt gap and the closing
-        // note move together to a new page if they would not fit.
+        // Measures both footer columns first so the whole footer and the closing note, with its
+        // 26pt gap, move together to a new page if they would not fit.
         var footerHeight = System.Math.Max(MeasureLeftFooter(document), MeasureSummary(document));
         var closingHeight = MeasureClosingNote(document);
-        if (_y + footerHeight + 26f + closingHeight > ContentBottom)
+        if (_y + footerHeight + closingHeight > ContentBottom)
         {
             Begin(document, firstPage: false);
         }
@@ -668,8 +668,8 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         {
             _y += 26f;
             // Re-checked here because the first check can pass while the summary is drawn taller
-            // than measured.
-            if (_y + MeasureClosingNote(document) > ContentBottom)
+            // than measured. The measure counts the 26pt gap just added.
+            if (_y - 26f + MeasureClosingNote(document) > ContentBottom)
             {
                 Begin(document, firstPage: false);
                 _y += 6f;
