@@ -189,6 +189,7 @@ namespace Printing.Classes {
                     foreach (var bi in billPrint.BillItems) {
                         bi.Price = bi.Price * -1;
                         bi.LineTotal = bi.LineTotal * -1;
+                        bi.TaxableAmount = bi.TaxableAmount * -1;
                     }
 
                 }

@@ -57,6 +57,8 @@ namespace ObbeRo.includes
             try
             {
                 MenuStrip mStrp = ((GARNOTIA)ParentBox).mainMenuStrip;
+                // A strip already hidden leaves the panel as it is.
+                if (!mStrp.Visible) return;
                 mStrp.Hide();
                 ((GARNOTIA)ParentBox).mainPanel.Height += mStrp.Height;
                 ((GARNOTIA)ParentBox).mainPanel.Top = 0;
@@ -72,6 +74,7 @@ namespace ObbeRo.includes
             try
             {
                 MenuStrip mStrp = ((GARNOTIA)ParentBox).mainMenuStrip;
+                if (mStrp.Visible) return;
                 mStrp.Show();
                 ((GARNOTIA)ParentBox).mainPanel.Height -= mStrp.Height;
                 ((GARNOTIA)ParentBox).mainPanel.Top = mStrp.Height;

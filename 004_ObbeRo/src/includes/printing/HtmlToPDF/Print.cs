@@ -59,7 +59,8 @@ namespace ObbeRo.includes.printing.HtmlToPDF
                     fileName = fileName.Replace(invalidChar, '_');
                 }
                 fileName = fileName + ".pdf";
-                string path = Path.Combine(TEMPDIR,fileName);
+                // The full path stays right after a save dialog moves the current directory.
+                string path = Path.GetFullPath(Path.Combine(TEMPDIR,fileName));
                 string baseDir = Path.GetFullPath(TEMPDIR).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 // Rejects any name whose full path would resolve outside the temp folder.
                 if (!Path.GetFullPath(path).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
