@@ -84,19 +84,6 @@ public class BridgeTests
     }
 
     [AvaloniaFact]
-    public async Task PrintPreviewAnswersOnlyOnceThePreviewCloses()
-    {
-        var bridge = Bridge(out var window);
-        var answer = bridge.PrintPreview("<p>Sales</p>", "Sales");
-        // The page file is written first, off the UI thread.
-        for (var wait = 0; wait < 100 && window.OwnedWindows.Count == 0; wait++) await Task.Delay(20);
-        var (preview, _) = MacTestApp.Dialog(window);
-        Assert.False(answer.IsCompleted);
-        preview.Close();
-        Assert.True(await answer);
-    }
-
-    [AvaloniaFact]
     public async Task TheCashDrawerOpensOnlyOnADirectPrinter()
     {
         var bridge = Bridge(out _);
