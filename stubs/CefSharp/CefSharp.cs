@@ -1,5 +1,5 @@
 // Stand-in for CefSharp, which is not served here: a compile surface holding only the types and
-// members the Windows app (004_ObbeRo) calls. It renders nothing and starts no Chromium; on Windows
+// members the Windows app (ObbeRo) calls. It renders nothing and starts no Chromium; on Windows
 // the real CefSharp.WinForms and CefSharp.OffScreen packages take its place.
 using System;
 using System.Collections.Specialized;
