@@ -190,7 +190,7 @@ public static class ReceiptFiscalFormatter
             : fiscal.SdcReceiptNumber.Trim();
 
         // The labelled Date/Time rows record the submission/document instant. The CIS rows, by
-        // contrast, record the response's ConfirmationDate (invariant 3), and the two may deliberately
+        // contrast, record the response's ConfirmationDate, and the two may deliberately
         // differ. ConfirmedAt is null for contract surfaces that predate the ordering capture, where
         // the CIS pair necessarily coincide with the submission instant held in PublishedAt.
         var cisConfirmedAt = fiscal.ConfirmedAt ?? fiscal.PublishedAt;
@@ -205,7 +205,7 @@ public static class ReceiptFiscalFormatter
             // The receipt-level correlation number: the official RRA invoice number when one was
             // issued, which takes precedence over the internal document number, which stays the
             // fallback. Computed once here so every fiscal format consumes one fact rather than
-            // repeats a ternary at its call site (Fiscal Contract Leg 1 Invariant 5).
+            // repeats a ternary at its call site.
             CisReceiptNumber = string.IsNullOrWhiteSpace(fiscal.InvoiceNumber)
                 ? document.Identity.DocumentNumber
                 : fiscal.InvoiceNumber.Trim(),
@@ -240,7 +240,7 @@ public static class ReceiptFiscalFormatter
 
 public sealed class ReceiptFiscalDisplay
 {
-    /// <summary>Presentation bypass only; <see cref="QrPayload"/> is unchanged (Fiscal Contract Leg 1 Invariant 2).</summary>
+    /// <summary>Presentation bypass only; <see cref="QrPayload"/> is unchanged.</summary>
     public bool ShowVerificationQr { get; init; }
 
     public string Date { get; init; } = string.Empty;
@@ -250,17 +250,17 @@ public sealed class ReceiptFiscalDisplay
     /// <summary>
     /// The one correlation number on the fiscal receipt face, identical across both formats and
     /// tree-independent. It prefers the official RRA invoice number, falling back to the internal
-    /// document number, and is pre-computed here (Fiscal Contract Leg 1 Invariant 5) so it shares
+    /// document number, and is pre-computed here so it shares
     /// <see cref="InvoiceNumber"/>'s whitespace treatment rather than reintroducing a drift surface.
     /// </summary>
     public string CisReceiptNumber { get; init; } = string.Empty;
 
     /// <summary>
     /// Receipt-detail tuple recorded by the SDC response, deliberately distinct from the
-    /// submission Date/Time rows above (invariant 3). The two may differ: the confirmed sale flow
+    /// submission Date/Time rows above. The two may differ: the confirmed sale flow
     /// prints its own response ConfirmationDate rather than its submission stamp. On the receipt
     /// face both appear at once, as separate labelled rows, so a second read-back can reconcile to
-    /// either the submission time or the SDC response time (Fiscal Contract Leg 1 Invariant 5).
+    /// either the submission time or the SDC response time.
     /// </summary>
     public string CisDate { get; init; } = string.Empty;
 
@@ -276,7 +276,7 @@ public sealed class ReceiptFiscalDisplay
 }
 
 /// <summary>
-/// Backend-owned decision (Fiscal Contract Leg 1, Invariant 2 """Transaction-type/document policy""")
+/// Backend-owned decision (transaction-type/document policy)
 /// for whether a rendering surface should draw the fiscal verification QR. Render surfaces and the
 /// print-side SVG generator must consult this single predicate rather than each reimplementing it,
 /// so the gating cannot drift between surfaces. Presentation-only: the signed QR payload itself is
@@ -444,7 +444,7 @@ public static class ReceiptPresentationLabels
     /// <summary>
     /// Customer block of the official tax-invoice footer: the customer's tax number, name, and
     /// telephone each on their own line, in that order, with the label always printed and an
-    /// absent value left blank rather than omitted (Fiscal Contract Leg 1 Invariant 5). Identical
+    /// absent value left blank rather than omitted. Identical
     /// for both fiscal formats.
     /// </summary>
     public static IReadOnlyList<string> FiscalCustomerLines(ReceiptCustomer customer) =>
