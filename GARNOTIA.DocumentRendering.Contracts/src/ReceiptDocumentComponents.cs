@@ -412,10 +412,10 @@ public static class ReceiptPresentationLabels
             lines.Add(new ReceiptHeadingLine(issuer.Address.Trim()));
         // Telephone and TIN share one line split by two spaces; the line is omitted when both are
         // blank.
-        var masthead = string.Join("  ", new[] { Labelled("TEL:", issuer.Phone), Labelled("TIN:", issuer.Tin) }
+        var telephoneAndTin = string.Join("  ", new[] { Labelled("TEL:", issuer.Phone), Labelled("TIN:", issuer.Tin) }
             .Where(value => value is not null));
-        if (masthead.Length > 0)
-            lines.Add(new ReceiptHeadingLine(masthead));
+        if (telephoneAndTin.Length > 0)
+            lines.Add(new ReceiptHeadingLine(telephoneAndTin));
         return lines;
     }
 
