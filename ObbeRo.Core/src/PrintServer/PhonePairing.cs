@@ -99,5 +99,5 @@ public sealed class PhonePairing(Settings.ISettingsStore store)
     }
 
     /// <summary>The URI a phone uses to pair with this PC.</summary>
-    public string PairingUri(string host) => $"obbero://pair?host={host}&port={9992}&key={CurrentKey}";
+    public string PairingUri(string host) => $"obbero://pair?host={host}&port={WebServer.PhonePort}&key={CurrentKey}";
 }

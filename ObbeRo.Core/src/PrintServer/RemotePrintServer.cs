@@ -26,7 +26,7 @@ public class RemotePrintRequest
 /// The Kestrel service that accepts bill and order prints. GET /print answers a plain marker on the local port
 /// and the pairing state on the phone port.
 /// </summary>
-public sealed class RemotePrintServer(IPrintHost host, PhonePairing pairing, ObbeRo.Core.Printing.PrintConfiguration printers)
+public sealed class RemotePrintServer(IPrintHost host, PhonePairing pairing, PrintConfiguration printers)
 {
     /// <summary>Why the service is not running. Null while it is.</summary>
     public string? StartFailure { get; private set; } = "Remote printing is switched off.";
@@ -100,7 +100,7 @@ public sealed class RemotePrintServer(IPrintHost host, PhonePairing pairing, Obb
         });
     }
 
-    static bool IsPhonePort(HttpContext context) => context.Connection.LocalPort == 9992;
+    static bool IsPhonePort(HttpContext context) => context.Connection.LocalPort == WebServer.PhonePort;
 
     static IResult UnknownPrinter(string? printerName) => Results.BadRequest(new { Error = $"There is no printer named '{printerName}' on this computer." });
 }
