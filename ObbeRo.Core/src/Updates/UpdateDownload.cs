@@ -44,10 +44,10 @@ namespace ObbeRo.Core.Updates
                 request.Headers.Range = new RangeHeaderValue(resumeFrom, null);
                 request.Headers.TryAddWithoutValidation("If-Range", File.ReadAllText(etagFile));
             }
-            using var whileElapsing = new CancellationTokenSource(idleLimit);
+            using var idleTimeout = new CancellationTokenSource(idleLimit);
             try
             {
-                using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, whileElapsing.Token).ConfigureAwait(false);
+                using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, idleTimeout.Token).ConfigureAwait(false);
                 if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                 {
                     // The part already holds the whole file.
@@ -70,22 +70,22 @@ namespace ObbeRo.Core.Updates
                     if (response.Headers.ETag is { IsWeak: false } tag) File.WriteAllText(etagFile, tag.Tag);
                     else TryDelete(etagFile);
                 }
-                using (var source = await response.Content.ReadAsStreamAsync(whileElapsing.Token).ConfigureAwait(false))
+                using (var source = await response.Content.ReadAsStreamAsync(idleTimeout.Token).ConfigureAwait(false))
                 using (var destination = new FileStream(partial, continuing ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     var buffer = new byte[81920];
-                    whileElapsing.CancelAfter(idleLimit);
-                    while (await source.ReadAsync(buffer, whileElapsing.Token).ConfigureAwait(false) is var read and > 0)
+                    idleTimeout.CancelAfter(idleLimit);
+                    while (await source.ReadAsync(buffer, idleTimeout.Token).ConfigureAwait(false) is var read and > 0)
                     {
                         await destination.WriteAsync(buffer.AsMemory(0, read)).ConfigureAwait(false);
-                        whileElapsing.CancelAfter(idleLimit);
+                        idleTimeout.CancelAfter(idleLimit);
                     }
                 }
                 var downloaded = new FileInfo(partial).Length;
                 if (downloaded != totalBytes)
                     throw new IOException($"Downloaded {downloaded} of {totalBytes} bytes.");
             }
-            catch (OperationCanceledException) when (whileElapsing.IsCancellationRequested)
+            catch (OperationCanceledException) when (idleTimeout.IsCancellationRequested)
             { throw new TimeoutException($"Nothing arrived for {idleLimit.TotalSeconds:0} seconds."); }
         }
 
