@@ -44,14 +44,14 @@ namespace ObbeRo.Browser.Handlers
             }
 
             // The popup form and control must be created on the UI thread that owns the parent
-            // browser. Invoke blocks, so chromiumBrowser is set before line 94 reads it.
+            // browser. Invoke blocks, so chromiumBrowser is set before newBrowser takes it below.
             chromiumWebBrowser.Invoke(new Action(() =>
             {
                 var owner = chromiumWebBrowser.FindForm();
                 chromiumBrowser = new ChromiumWebBrowser(targetUrl) { LifeSpanHandler = this, Name = "brs", JsDialogHandler = new includes.Browser.Handlers.JSHandler(), MenuHandler = new MenuHandler(), LoadHandler = new PopupHandler() };
                 chromiumBrowser.SetAsPopup();
                 chromiumBrowser.CreateControl();
-                var frm = new GARNOTIAForm() { Width = (int)windowWidth, Height = (int)windowHeight, StartPosition = FormStartPosition.CenterScreen, MinimizeBox = false, BackColor = Color.White, MaximizeBox = !modal, FormBorderStyle = modal ? FormBorderStyle.FixedDialog : FormBorderStyle.SizableToolWindow, Text = targetFrameName };
+                var frm = new GARNOTIAForm() { Width = windowWidth, Height = windowHeight, StartPosition = FormStartPosition.CenterScreen, MinimizeBox = false, BackColor = Color.White, MaximizeBox = !modal, FormBorderStyle = modal ? FormBorderStyle.FixedDialog : FormBorderStyle.SizableToolWindow, Text = targetFrameName };
                 Point point = new Point(80, 20);
                 try
                 {
@@ -107,7 +107,7 @@ namespace ObbeRo.Browser.Handlers
                 var rect = chromiumBrowser.ClientRectangle;
                 // This makes CEF render the popup inside the WinForms control's window instead of
                 // a native top-level window.
-                windowInfo.SetAsChild((IntPtr)chromiumBrowser.Handle, rect.Left, rect.Top, rect.Right, rect.Bottom);
+                windowInfo.SetAsChild(chromiumBrowser.Handle, rect.Left, rect.Top, rect.Right, rect.Bottom);
             }));
 
             newBrowser = chromiumBrowser;
