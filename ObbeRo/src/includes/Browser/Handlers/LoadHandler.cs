@@ -22,7 +22,7 @@ namespace ObbeRo.includes.Browser.Handlers
 
             // The failed URL is HTML-encoded before it goes into the retry link's href, so quotes
             // or markup in it cannot break out of the attribute; a null URL becomes an empty link.
-            var enHandler = WebUtility.HtmlEncode(loadErrorArgs.FailedUrl ?? string.Empty);
+            var encodedUrl = WebUtility.HtmlEncode(loadErrorArgs.FailedUrl ?? string.Empty);
 
             var html = @"<!DOCTYPE html>
 <html lang=""en"">
@@ -100,7 +100,7 @@ namespace ObbeRo.includes.Browser.Handlers
                     <li>Server misconfiguration</li>
                     <li>Permission issues</li>
                 </ul>
-                <p><a href=""" + enHandler + @""">Try again</a></p>
+                <p><a href=""" + encodedUrl + @""">Try again</a></p>
             </div>
         </div>
     </div>
