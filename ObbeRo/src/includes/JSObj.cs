@@ -56,11 +56,11 @@ namespace ObbeRo.includes
         {
             try
             {
-                MenuStrip mStrp = ((GARNOTIA)ParentBox).mainMenuStrip;
+                MenuStrip menuStrip = ((GARNOTIA)ParentBox).mainMenuStrip;
                 // A strip already hidden leaves the panel as it is.
-                if (!mStrp.Visible) return;
-                mStrp.Hide();
-                ((GARNOTIA)ParentBox).mainPanel.Height += mStrp.Height;
+                if (!menuStrip.Visible) return;
+                menuStrip.Hide();
+                ((GARNOTIA)ParentBox).mainPanel.Height += menuStrip.Height;
                 ((GARNOTIA)ParentBox).mainPanel.Top = 0;
             }
             catch (Exception)
@@ -73,11 +73,11 @@ namespace ObbeRo.includes
         {
             try
             {
-                MenuStrip mStrp = ((GARNOTIA)ParentBox).mainMenuStrip;
-                if (mStrp.Visible) return;
-                mStrp.Show();
-                ((GARNOTIA)ParentBox).mainPanel.Height -= mStrp.Height;
-                ((GARNOTIA)ParentBox).mainPanel.Top = mStrp.Height;
+                MenuStrip menuStrip = ((GARNOTIA)ParentBox).mainMenuStrip;
+                if (menuStrip.Visible) return;
+                menuStrip.Show();
+                ((GARNOTIA)ParentBox).mainPanel.Height -= menuStrip.Height;
+                ((GARNOTIA)ParentBox).mainPanel.Top = menuStrip.Height;
             }
             catch (Exception)
             {
@@ -145,8 +145,8 @@ namespace ObbeRo.includes
         {
             try
             {
-                var json = JsonConvert.DeserializeObject<OrderPrint>(jsonString);
-                await PrintUtils.PrintOrder(json);
+                var orderPrint = JsonConvert.DeserializeObject<OrderPrint>(jsonString);
+                await PrintUtils.PrintOrder(orderPrint);
             }
             catch (InvalidPrinterException ex)
             {
