@@ -19,7 +19,7 @@ namespace ObbeRo.includes
         private static int _posPrintPageHeight = 297;
         private static int _posPrintPageWidth = -1;
         private static string _workStation = "";
-        private static string _enableRemotePriting = "0";
+        private static string _enableRemotePrinting = "0";
         private static Rectangle? _windowBounds = null;
         private static bool _windowMaximized = false;
 
@@ -47,12 +47,12 @@ namespace ObbeRo.includes
 
         internal static string enableRemotePrinting
         {
-            get { return _enableRemotePriting; }
+            get { return _enableRemotePrinting; }
             set
             {
                 using var key = Registry.CurrentUser.CreateSubKey(subKeyName);
                 key.SetValue("EnableRemotePrinting", value);
-                _enableRemotePriting = value;
+                _enableRemotePrinting = value;
             }
         }
 
@@ -151,7 +151,7 @@ namespace ObbeRo.includes
                 using var registryKey = Registry.CurrentUser.OpenSubKey(subKeyName);
                 _masterURI = (string)registryKey.GetValue("URI");
                 _startMode = (string)registryKey.GetValue("StartMode");
-                _enableRemotePriting = registryKey.GetValue("EnableRemotePrinting") as string ?? "0";
+                _enableRemotePrinting = registryKey.GetValue("EnableRemotePrinting") as string ?? "0";
                 var posPrintHeight = registryKey.GetValue("POSPrintHeight");
                 var posPrintWidth = registryKey.GetValue("POSPrintWidth");
                 var workStation = registryKey.GetValue("WorkStation");
