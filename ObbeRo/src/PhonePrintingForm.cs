@@ -48,7 +48,7 @@ namespace ObbeRo
             // Choosing an address redraws the key, pairing text and code for that address.
             addressBox.SelectedIndexChanged += (sender, e) => ShowPairing();
             AddFieldRow(layout, "This computer's address", addressBox);
-            AddFieldRow(layout, "Port", NewLabel(9992.ToString()));
+            AddFieldRow(layout, "Port", NewLabel(WebServer.PhonePort.ToString()));
 
             keyBox.ReadOnly = true;
             AddFieldRow(layout, "Pairing key", keyBox);
@@ -108,7 +108,7 @@ namespace ObbeRo
                 return "Switch on \"Enable Remote Print Server\", save, and restart GARNOTIA before pairing a phone.";
             if (PrintingServerService.StartFailure != null)
                 return "The print server is not running: " + PrintingServerService.StartFailure + "\r\nRestart GARNOTIA; if this stays, another program may be using the port.";
-            return "The print server is running. Phones connect to port " + 9992 + ".";
+            return "The print server is running. Phones connect to port " + WebServer.PhonePort + ".";
         }
 
         private void ShowPairing()
