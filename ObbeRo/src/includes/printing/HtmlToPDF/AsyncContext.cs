@@ -19,12 +19,12 @@ namespace ObbeRo.includes.printing.HtmlToPDF
                 var syncCtx = new SingleThreadSynchronizationContext();
                 SynchronizationContext.SetSynchronizationContext(syncCtx);
 
-                var t = func();
+                var task = func();
                 // Ending the queue when the task finishes lets RunOnCurrentThread return.
-                t.ContinueWith(delegate { syncCtx.Complete(); }, TaskScheduler.Default);
+                task.ContinueWith(delegate { syncCtx.Complete(); }, TaskScheduler.Default);
 
                 syncCtx.RunOnCurrentThread();
-                t.GetAwaiter().GetResult();
+                task.GetAwaiter().GetResult();
             }
             finally { SynchronizationContext.SetSynchronizationContext(prevCtx); }
         }
