@@ -176,7 +176,7 @@ internal static class Program
         try
         {
             new MacMachineIdentity().CreateInstallationIdIfMissing();
-            return 0;
+            return IdentityReady;
         }
         catch (InvalidOperationException error)
         {
