@@ -13,16 +13,13 @@ namespace ObbeRo.Mac;
 internal static class MacServices
 {
     public static readonly CupsPrinters Cups = new(() => Printers.VirtualWriterPatterns);
-    public static readonly PrintConfiguration Printers = new(MacSettings.Store, Cups, PrinterClassifier);
+    public static readonly PrintConfiguration Printers = new(MacSettings.Store, Cups, CupsPrinters.DefaultVirtualWriterPatterns);
     public static readonly CupsPrintQueue PrintQueue = new(Cups);
     public static readonly RenderedPrintHost PrintHost = new(Printers, PrintQueue, () => ReceiptLogo.Read(MacPaths.Logo));
     public static readonly PhonePairing Pairing = new(MacSettings.Store);
     public static readonly RemotePrintServer PrintServer = new(PrintHost, Pairing, Printers);
 
     public static IdentityHeaders Headers { get; private set; } = null!;
-
-    private const string PrinterClassifier =
-        "cups-pdf,PDF Writer,Save as PDF,Microsoft Print to PDF,Print to PDF";
 
     public static void StartPrintServer()
     {
