@@ -91,7 +91,7 @@ internal static class Form
     {
         // Null on and off content drops the On and Off words, and a zero MinWidth lets the switch
         // be as narrow as its track.
-        var toggle = new ToggleSwitch { OnContent = (object)null, OffContent = (object)null, MinWidth = 0 };
+        var toggle = new ToggleSwitch { OnContent = null, OffContent = null, MinWidth = 0 };
         AutomationProperties.SetName(toggle, name);
         return toggle;
     }
