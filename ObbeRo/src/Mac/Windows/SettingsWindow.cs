@@ -199,13 +199,13 @@ internal sealed class SettingsWindow : Window
 
     private Control Footer()
     {
-        var version = new HyperlinkButton
+        var checkForUpdates = new HyperlinkButton
         {
             Content = "Check for Updates…",
             Padding = new Thickness(0),
         };
 
-        version.Click += (_, _) => MacUpdater.CheckNow(main);
+        checkForUpdates.Click += (_, _) => MacUpdater.CheckNow(main);
 
         var left = new StackPanel
         {
@@ -221,7 +221,7 @@ internal sealed class SettingsWindow : Window
                     VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                 },
 
-                version,
+                checkForUpdates,
             },
         };
 
@@ -332,9 +332,9 @@ internal sealed class SettingsWindow : Window
     {
         // A rejected address switches back to the General tab first, so the focused box is the one
         // on screen.
-        var master = MasterUri.TryNormalize(address.Text, out var normalised);
+        var allowed = MasterUri.TryNormalize(address.Text, out var normalised);
 
-        if (!master || normalised is null)
+        if (!allowed || normalised is null)
         {
             ShowTab(0);
             await MessageDialog.Tell(this, "Address not allowed", "The address must be on till.example or one of its subdomains.\r\n\r\nFor example:  https://apps.till.example\r\n\r\nAddresses on this machine, such as http://localhost:3000, are also allowed so a local build can be tested.");
@@ -356,7 +356,7 @@ internal sealed class SettingsWindow : Window
         var addressChanged = normalised != MacSettings.MasterUri;
         // Read before the settings are written, so it reflects whether the print server is down
         // right now. A server that is already running is never started a second time.
-        var startPrinter = remotePrinting.IsChecked.GetValueOrDefault() && MacServices.PrintServer.StartFailure is not null;
+        var startPrintServer = remotePrinting.IsChecked.GetValueOrDefault() && MacServices.PrintServer.StartFailure is not null;
 
         MacSettings.MasterUri          = normalised;
         MacSettings.WorkStation        = workstation.Text.Trim();
@@ -390,7 +390,7 @@ internal sealed class SettingsWindow : Window
 
         // Turning printing from phones on while GARNOTIA is already open means bringing
         // the print server up too. A failure does not stop the rest being saved.
-        if (startPrinter)
+        if (startPrintServer)
         {
             try
             {
