@@ -88,10 +88,10 @@ namespace Printing.Classes {
                 // appears in the footer info.
                 short copyCount = 1;
                 var now = DateTime.Now;
-                var order_id_code = now.ToString("yyyyMMddHHmmss");
+                var print_timestamp = now.ToString("yyyyMMddHHmmss");
                 // The code starts with "0" for order tickets and "1" for bills. For example, ID 42
                 // printed at 2024-03-05 14:07:09 gives 020240305140709-00000042.
-                var order_id_code_2 = $"0{order_id_code}-{orderPrint.ID.ToString().PadLeft(8, '0')}";
+                var order_id_code = $"0{print_timestamp}-{orderPrint.ID.ToString().PadLeft(8, '0')}";
 
                 Header header = new Header(
                                     orderPrint.Company.Name,
@@ -107,7 +107,7 @@ namespace Printing.Classes {
                 Footer.Summary summary = new Footer.Summary {
                     Info = $"Outlet : {orderPrint.StoreName}\nWaiter : {orderPrint.WaiterName}",
                     SubTotal = "",
-                    Code = order_id_code_2,
+                    Code = order_id_code,
                     Total = $"T. : N/A",
                     ItemsCount = orderPrint.OrderItems.Count
                 };
@@ -237,12 +237,11 @@ namespace Printing.Classes {
                             InTrainingMode = billPrint.InTrainingMode
                         };
 
-                        // Despite its name, this is the total of all four tax buckets, printed as
-                        // Total Taxes.
-                        var taxA = bill_tax_meta.TotalTaxA + bill_tax_meta.TotalTaxB + bill_tax_meta.TotalTaxC + bill_tax_meta.TotalTaxD;
+                        // The total of all four tax buckets, printed as Total Taxes.
+                        var totalTaxes = bill_tax_meta.TotalTaxA + bill_tax_meta.TotalTaxB + bill_tax_meta.TotalTaxC + bill_tax_meta.TotalTaxD;
                         // Tax type codes are compared in lower case. An item with a null
                         // TaxTypeCode throws here.
-                        var taxAexCount = billPrint.BillItems.Where(p => p.TaxTypeCode.ToLower() == "a").ToList();
+                        var taxAexItems = billPrint.BillItems.Where(p => p.TaxTypeCode.ToLower() == "a").ToList();
                         var taxAexSum = billPrint.BillItems.Where(p => p.TaxTypeCode.ToLower() == "a").Sum(p => p.TaxableAmount);
                         var taxBSum = billPrint.BillItems.Where(p => p.TaxTypeCode.ToLower() == "b").Sum(p => p.TaxableAmount);
                         var taxB = bill_tax_meta.TotalTaxB;
@@ -252,11 +251,11 @@ namespace Printing.Classes {
                         taxation_to_print = "\n";
                         // A line for a bucket is added only when at least one item uses that code.
                         // A, C and D show taxable amounts, while B shows the tax itself.
-                        taxation_to_print += taxAexCount.Count == 0 ? "" : $"Total A-EX: {taxAexSum.ToString("#,###0.##")}\n";
+                        taxation_to_print += taxAexItems.Count == 0 ? "" : $"Total A-EX: {taxAexSum.ToString("#,###0.##")}\n";
                         taxation_to_print += billPrint.BillItems.Where(p => p.TaxTypeCode.ToLower() == "b").Count() == 0 ? "" : $"Tax B-18%: {taxB.ToString("#,###0.##")}\n";
                         taxation_to_print += billPrint.BillItems.Where(p => p.TaxTypeCode.ToLower() == "c").Count() == 0 ? "" : $"Total C: {taxCSum.ToString("#,###0.##")}\n";
                         taxation_to_print += billPrint.BillItems.Where(p => p.TaxTypeCode.ToLower() == "d").Count() == 0 ? "" : $"Total D: {taxDSum.ToString("#,###0.##")}\n";
-                        taxation_to_print += $"Total Taxes: {taxA.ToString("#,###0.##")}\n\n";
+                        taxation_to_print += $"Total Taxes: {totalTaxes.ToString("#,###0.##")}\n\n";
 
                     }
 
@@ -330,8 +329,8 @@ namespace Printing.Classes {
                 }
 
                 var now = DateTime.Now;
-                var order_id_code = now.ToString("yyyyMMddHHmmss");
-                var order_id_code_2 = $"1{order_id_code}-{billPrint.ID.ToString().PadLeft(8, '0')}";
+                var print_timestamp = now.ToString("yyyyMMddHHmmss");
+                var order_id_code = $"1{print_timestamp}-{billPrint.ID.ToString().PadLeft(8, '0')}";
 
                 var issuer_detail_lines = ReceiptPresentationLabels.IssuerDetailLines(
                     billPrint.Company.Address,
@@ -384,7 +383,7 @@ namespace Printing.Classes {
                     TotalPaid = billPrint.AmoundPaid.ToString("#,##0"),
                     Total = total,
                     Currency = billPrint.CurrencyCode,
-                    Code = order_id_code_2,
+                    Code = order_id_code,
                     ItemsCount = billPrint.BillItems.Count,
 		    PaymentMethods = payMethodsStr,
 		};
