@@ -108,13 +108,13 @@ namespace Printing.Classes.Print
             // minus 2). A square logo gives 1 and a 50x48 box.
             float logoSizingHeuristicFactor = (float)header.Logo.Width / header.Logo.Height;
             Point startPoint = CurrentPosition;
-            var zoom = new Size()
+            var logoSize = new Size()
             {
                 Width = 50,
                 Height = (int)(logoSizingHeuristicFactor > 1 ? (50 / logoSizingHeuristicFactor) : (logoSizingHeuristicFactor * 50)) - 2,
             };
 
-            var position = new Rectangle(startPoint, zoom);
+            var position = new Rectangle(startPoint, logoSize);
 
             // The title and business text start 18 px to the right of the 50 px logo box.
             int xPosRelativeToPage = position.Width + 18;
@@ -220,7 +220,7 @@ namespace Printing.Classes.Print
                 {
                     var targetWidth = measurement.Width < colWidth ? (int)measurement.Width : (int)colWidth;
                     // A pen of its own, so the shared BlackPen keeps its width.
-                    using var frameBrush = new Pen(Color.Black, 3);
+                    using var framePen = new Pen(Color.Black, 3);
                     Rectangle dest = new Rectangle(CurrentPosition, new Size(targetWidth + (frameStroke * 2), (int)measurement.Height + (frameStroke * 2)));
                     if (col.AlignRight)
                     {
@@ -229,25 +229,25 @@ namespace Printing.Classes.Print
                         // frame stays inside the column.
                         CurrentPosition.X += (int)(colWidth - (targetWidth)) - frameStroke;
                         Point newPos = CurrentPosition;
-                        newPos.X -= frameStroke + (int)frameBrush.Width;
+                        newPos.X -= frameStroke + (int)framePen.Width;
                         dest = new Rectangle(newPos, new Size(targetWidth + (frameStroke * 2), (int)measurement.Height + (frameStroke * 2)));
-                        g.DrawRectangle(frameBrush, dest);
+                        g.DrawRectangle(framePen, dest);
                     }
                     else
                     {
-                        g.DrawRectangle(frameBrush, dest);
+                        g.DrawRectangle(framePen, dest);
                         CurrentPosition.X += frameStroke;
                     }
 
                     // Text in a frame starts below the frame stroke, and its rectangle is sized to
                     // the measured text rather than to the whole column.
-                    CurrentPosition.Y += frameStroke + (int)frameBrush.Width;
-                    Point newPos2 = new Point()
+                    CurrentPosition.Y += frameStroke + (int)framePen.Width;
+                    Point textPosition = new Point()
                     {
                         X = CurrentPosition.X - frameStroke + 3,
                         Y = CurrentPosition.Y - 2,
                     };
-                    destinationRect = new Rectangle(newPos2, new Size()
+                    destinationRect = new Rectangle(textPosition, new Size()
                     {
                         Width = targetWidth + frameStroke,
                         Height = (int)measurement.Height,
@@ -559,19 +559,19 @@ namespace Printing.Classes.Print
             g.DrawLine(Instance().BlackPen, CurrentPosition, new Point() { X = Document.Width + pageLeftOffset, Y = CurrentPosition.Y });
             goToNewLine(8);
 
-            SizeF authorizedOnMeasurement = g.MeasureString(warningMessage, Instance().BiggestFont, Document.Width);
-            Rectangle authorizedOnDestRect = new Rectangle(CurrentPosition, new Size()
+            SizeF warningMeasurement = g.MeasureString(warningMessage, Instance().BiggestFont, Document.Width);
+            Rectangle warningDestRect = new Rectangle(CurrentPosition, new Size()
             {
                 Width = Document.Width,
-                Height = (int)authorizedOnMeasurement.Height
+                Height = (int)warningMeasurement.Height
             });
 
-            g.DrawString(warningMessage, Instance().BiggestFont, Instance().BlackBrush, authorizedOnDestRect, new StringFormat()
+            g.DrawString(warningMessage, Instance().BiggestFont, Instance().BlackBrush, warningDestRect, new StringFormat()
             {
                 Alignment = StringAlignment.Center
             });
 
-            goToNewLine(authorizedOnDestRect.Height);
+            goToNewLine(warningDestRect.Height);
             goToNewLine(8);
 
             g.DrawLine(Instance().BlackPen, CurrentPosition, new Point() { X = Document.Width + pageLeftOffset, Y = CurrentPosition.Y });
@@ -604,13 +604,13 @@ namespace Printing.Classes.Print
                     for (int y = 0; y < matrix.Height; y++)
                         barcodeBitmap.SetPixel(x, y, matrix[x, y] ? Color.Black : Color.White);
 
-                Point startPointStrokeNumber = new Position()
+                Point startPoint = new Position()
                 {
                     Y = CurrentPosition.Y,
                     X = Document.Width / 2 - width / 2,
                 };
 
-                Rectangle destRect = new Rectangle(startPointStrokeNumber, new Size()
+                Rectangle destRect = new Rectangle(startPoint, new Size()
                 {
                     Width = width,
                     Height = height,
@@ -711,10 +711,8 @@ namespace Printing.Classes.Print
         /// </summary>
         private static string TaxCodeFormatting(string code)
         {
-            var result = string.Join("-", Enumerable.Range(0, (code.Length + 3) / 4)
+            return string.Join("-", Enumerable.Range(0, (code.Length + 3) / 4)
                 .Select(i => code.Substring(i * 4, Math.Min(4, code.Length - i * 4))));
-
-            return result;
         }
 
         internal static void DrawTaxInformation(Graphics g, Footer.TaxationInfo? taxInfo)
