@@ -11,8 +11,7 @@ namespace Printing.Classes.Print
             {
                 // CodeBase is a URI, so its path is unescaped before being used as a folder path.
                 UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-                var pta = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
-                return pta;
+                return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
             }
         }
 
