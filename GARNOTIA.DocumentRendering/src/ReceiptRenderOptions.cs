@@ -9,7 +9,7 @@ public sealed class ReceiptRenderOptions
     /// <summary>
     /// The default of 226.77pt is 80mm: 80 / 25.4 * 72.
     /// </summary>
-    public float PageWidth { get; set; } = 226.77f;
+    public float PageWidth { get; set; } = ThermalPageWidths.RollPoints;
     public float HorizontalPadding { get; set; } = 9f;
     public float VerticalPadding { get; set; } = 9f;
 }
