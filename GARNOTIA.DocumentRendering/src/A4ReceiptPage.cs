@@ -36,11 +36,11 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
     private readonly SKPaint _sectionHeading = Paint(7.5f, SKFontStyleWeight.Bold);
     private readonly SKPaint _customerName = Paint(10f, SKFontStyleWeight.Bold);
     private readonly SKPaint _body = Paint(8f);
-    internal const float DesignationTextSizeForTest = 18f;
-    internal const float NotOfficialWarningTextSizeForTest = 16f;
-    internal const float AmountTextSizeForTest = 8f;
-    private readonly SKPaint _designation = Paint(DesignationTextSizeForTest, SKFontStyleWeight.Bold);
-    private readonly SKPaint _notOfficialWarning = Paint(NotOfficialWarningTextSizeForTest, SKFontStyleWeight.Bold);
+    internal const float DesignationTextSize = 18f;
+    internal const float NotOfficialWarningTextSize = 16f;
+    internal const float AmountTextSize = 8f;
+    private readonly SKPaint _designation = Paint(DesignationTextSize, SKFontStyleWeight.Bold);
+    private readonly SKPaint _notOfficialWarning = Paint(NotOfficialWarningTextSize, SKFontStyleWeight.Bold);
     private readonly SKPaint _bodyBold = Paint(8f, SKFontStyleWeight.Bold);
     private readonly SKPaint _small = Paint(6.4f);
     private readonly SKPaint _fiscalHeading = Paint(8.25f, SKFontStyleWeight.Bold);
@@ -141,7 +141,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
             DrawIssuerLogo(decodedLogo, Margin, 18f, 50f);
 
         // The 18pt designation type size also serves as the header's top offset.
-        var issuerBottom = DesignationTextSizeForTest;
+        var issuerBottom = DesignationTextSize;
         issuerBottom = DrawTextTop(
             document.Issuer.Name,
             _company,
@@ -206,8 +206,8 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         using var decodedLogo = ReceiptImageDecoder.TryDecode(document.Issuer.Logo);
         // Place the marks by their black ink rather than by their file
         // dimensions, which include a transparent frame.
-        var crestInk = crest is null ? SKRect.Empty : InkBox(crest, Margin, DesignationTextSizeForTest, 46f, rightAligned: false);
-        var stampInk = fiscalStamp is null ? SKRect.Empty : InkBox(fiscalStamp, ContentRight, DesignationTextSizeForTest, 46f, rightAligned: true);
+        var crestInk = crest is null ? SKRect.Empty : InkBox(crest, Margin, DesignationTextSize, 46f, rightAligned: false);
+        var stampInk = fiscalStamp is null ? SKRect.Empty : InkBox(fiscalStamp, ContentRight, DesignationTextSize, 46f, rightAligned: true);
         var crestInkWidth = crest is null ? 0f : InkWidth(crest, 46f);
         var stampInkWidth = fiscalStamp is null ? 0f : InkWidth(fiscalStamp, 46f);
         if (crest is not null)
@@ -219,7 +219,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         // The issuer column keeps at least 120pt even if the marks leave less room, so it may then
         // overlap a mark.
         var width = System.Math.Max(120f, ContentRight - stampInkWidth - 10f - left);
-        var y = DesignationTextSizeForTest;
+        var y = DesignationTextSize;
         // A logo of zero height is skipped, so LogoHeight's zero-width guard is not the only
         // protection.
         if (decodedLogo is not null && decodedLogo.Height > 0)
@@ -246,7 +246,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         // marks.
         var ruleY = System.Math.Max(
             y,
-            DesignationTextSizeForTest + ((crest is null && fiscalStamp is null) ? 0f : 46f)
+            DesignationTextSize + ((crest is null && fiscalStamp is null) ? 0f : 46f)
         ) + 9f;
         DrawDashedLine(Margin, ruleY, ContentRight, _tableBorder, on: 2f, off: 1.5f);
         _y = ruleY + 8f;
@@ -317,7 +317,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
     private float DrawHeaderMeta(ReceiptDocument document)
     {
         const float metaX = 437.78f;
-        var y = DesignationTextSizeForTest;
+        var y = DesignationTextSize;
         var header = A4ReceiptV1Display.Header(document);
         y = DrawTextTop(header.DocumentTitle, _documentType, metaX, y, 128f);
         if (!string.IsNullOrWhiteSpace(header.RefundReference))
@@ -744,7 +744,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         DrawDashedRect(box, _summaryBorder, 3f, 2f);
         var innerX = x + 8f;
         // The 16pt warning size is reused as an inner padding: 8pt each side.
-        var valueWidth = width - NotOfficialWarningTextSizeForTest;
+        var valueWidth = width - NotOfficialWarningTextSize;
         var rowY = y + 8f;
         var summary = A4ReceiptV1Display.Summary(document, fiscal: false);
         if (summary.ShowTaxExclusive)
@@ -786,7 +786,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
                     valueWidth,
                     false
                 );
-            rowY += AmountTextSizeForTest + 3f;
+            rowY += AmountTextSize + 3f;
             DrawSolidLine(innerX, rowY, innerX + valueWidth, _tableBorder);
             rowY += 7f;
         }
@@ -837,7 +837,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         var box = new SKRect(x, y, x + width, y + height);
         DrawDashedRect(box, _summaryBorder, 3f, 2f);
         var innerX = x + 8f;
-        var valueWidth = width - NotOfficialWarningTextSizeForTest;
+        var valueWidth = width - NotOfficialWarningTextSize;
         var rowY = y + 8f;
         var currency = document.Presentation.CurrencyCode;
         var summary = A4ReceiptV1Display.Summary(document, fiscal: true);
@@ -857,7 +857,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
             foreach (var tax in summary.Taxes)
                 rowY = SummaryTextLine(tax.Label, Money(tax.Amount), innerX, rowY, valueWidth, false);
             rowY = SummaryTextLine("Total Tax", Money(document.Totals.TaxTotal), innerX, rowY, valueWidth, false);
-            rowY += AmountTextSizeForTest + 3f;
+            rowY += AmountTextSize + 3f;
             DrawSolidLine(innerX, rowY, innerX + valueWidth, _tableBorder);
             rowY += 7f;
         }
@@ -887,9 +887,9 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         var summary = A4ReceiptV1Display.Summary(document, fiscal: true);
         // Sum of padding, the total row and the gap after it; must stay in step with
         // DrawFiscalSummary's rows.
-        var height = NotOfficialWarningTextSizeForTest + line + 4f;
+        var height = NotOfficialWarningTextSize + line + 4f;
         // One line per tax plus the Total Tax row, then the rule spacing.
-        if (summary.Taxes.Count > 0) height += line * (summary.Taxes.Count + 1) + AmountTextSizeForTest + 15f;
+        if (summary.Taxes.Count > 0) height += line * (summary.Taxes.Count + 1) + AmountTextSize + 15f;
         if (!string.IsNullOrWhiteSpace(document.Presentation.PaymentMethods))
             height += line * SummaryValueLines(document.Presentation.PaymentMethods.Replace("|", " · ", StringComparison.Ordinal));
         // The last line is the number-of-items row.
@@ -900,14 +900,14 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
     {
         if (_layout.UsesFiscalChrome) return MeasureFiscalSummary(document);
         var line = LineHeight(_body);
-        var height = NotOfficialWarningTextSizeForTest;
+        var height = NotOfficialWarningTextSize;
         var summary = A4ReceiptV1Display.Summary(document, fiscal: false);
         if (summary.ShowTaxExclusive)
             height += line + 7f;
         if (summary.DiscountAmount.HasValue)
             height += line + 4f;
         if (summary.Taxes.Count > 0)
-            height += line * (summary.Taxes.Count + 1) + DesignationTextSizeForTest;
+            height += line * (summary.Taxes.Count + 1) + DesignationTextSize;
         if (!string.IsNullOrWhiteSpace(document.Presentation.PaymentMethods))
             height += line;
         // Three fixed rows (Total, Amount Paid, Balance) plus the rule spacing.
