@@ -1064,12 +1064,12 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
 
         // QR and mark sit side by side only when both fit with a 5pt gap, i.e. width of at least
         // 105pt.
-        if (logo is not null && width >= FiscalQrSize + FiscalRraLogoWidth + 5f)
+        if (logo is not null && width >= FiscalQrSize + FiscalRraLogoWidth + FiscalCodeGap)
         {
             var logoHeight = LogoHeight(logo, FiscalRraLogoWidth);
             DrawQr(data, x, y, FiscalQrSize);
             // The mark is centred vertically on the QR.
-            DrawLogo(logo, x + FiscalQrSize + 5f, y + (FiscalQrSize - logoHeight) / 2f, FiscalRraLogoWidth);
+            DrawLogo(logo, x + FiscalQrSize + FiscalCodeGap, y + (FiscalQrSize - logoHeight) / 2f, FiscalRraLogoWidth);
             return y + System.Math.Max(FiscalQrSize, logoHeight);
         }
 
@@ -1081,8 +1081,8 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
 
         var stubLogoWidth = System.Math.Min(FiscalRraLogoWidth, width);
         var stubLogoHeight = LogoHeight(logo, stubLogoWidth);
-        DrawLogo(logo, x, y + size + 5f, stubLogoWidth);
-        return y + size + 5f + stubLogoHeight;
+        DrawLogo(logo, x, y + size + FiscalCodeGap, stubLogoWidth);
+        return y + size + FiscalCodeGap + stubLogoHeight;
     }
 
     private float DrawFiscalLogo(float x, float y, float width)
