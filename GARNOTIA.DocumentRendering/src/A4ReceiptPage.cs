@@ -641,8 +641,8 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         var right = ContentRight;
         var x = right - summaryWidth;
         // Keep a fixed gap between the data block and the summary.
-        var right0 = x - FiscalQrRightMargin;
-        var yLeft = DrawLeftFooter(document, left, _y, right0 - left);
+        var leftFooterRight = x - FiscalQrRightMargin;
+        var yLeft = DrawLeftFooter(document, left, _y, leftFooterRight - left);
         var yRight = DrawSummary(document, x, _y, summaryWidth);
         // Later content continues below the taller of the two footer columns.
         _y = System.Math.Max(yLeft, yRight);
@@ -1079,10 +1079,10 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         DrawQr(data, qrX, y, size);
         if (logo is null) return y + size;
 
-        var stubLogoWidth = System.Math.Min(FiscalRraLogoWidth, width);
-        var stubLogoHeight = LogoHeight(logo, stubLogoWidth);
-        DrawLogo(logo, x, y + size + FiscalCodeGap, stubLogoWidth);
-        return y + size + FiscalCodeGap + stubLogoHeight;
+        var stackedLogoWidth = System.Math.Min(FiscalRraLogoWidth, width);
+        var stackedLogoHeight = LogoHeight(logo, stackedLogoWidth);
+        DrawLogo(logo, x, y + size + FiscalCodeGap, stackedLogoWidth);
+        return y + size + FiscalCodeGap + stackedLogoHeight;
     }
 
     private float DrawFiscalLogo(float x, float y, float width)
@@ -1230,9 +1230,9 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
     /// </summary>
     internal static string ItemText(ReceiptLine row, bool fiscal)
     {
-        var designation = DiscountNote(row, fiscal);
+        var note = DiscountNote(row, fiscal);
         // The note goes on a second line so the height measurement counts it.
-        return designation is null ? row.Name ?? string.Empty : $"{row.Name}\n{designation}";
+        return note is null ? row.Name ?? string.Empty : $"{row.Name}\n{note}";
     }
 
     /// <summary>
