@@ -66,12 +66,11 @@ internal static class ReceiptMarkInk
     public static SKRectI BoundsOf(SKBitmap mark)
     {
         // Pixels below half opacity are never ink, whatever their colour.
-        const int ink = 128;
+        const int halfOpacity = 128;
         const int nearWhite = 240;
 
         var pixels = mark.Pixels;
-        var width = mark.Width;
-        var left = width;
+        var left = mark.Width;
         var right = -1;
         var top = mark.Height;
         var bottom = -1;
@@ -82,7 +81,7 @@ internal static class ReceiptMarkInk
             for (var x = 0; x < mark.Width; x++)
             {
                 var pixel = pixels[row + x];
-                if (pixel.Alpha < ink)
+                if (pixel.Alpha < halfOpacity)
                 {
                     continue;
                 }
