@@ -30,14 +30,14 @@ internal static class ReceiptTypefaces
     /// installed fonts. A weight of 600 and above is bold; everything lighter is regular.
     /// </summary>
     public static SKTypeface Sans(SKFontStyleWeight weight)
-        => (int)weight >= 600 ? Bold.Value : Regular.Value;
+        => weight >= SKFontStyleWeight.SemiBold ? Bold.Value : Regular.Value;
 
     /// <summary>
     /// The installed sans family: ordinary text in Verdana, its emphasis in Arial Bold. A host
     /// without the family falls back to the embedded face of the same weight.
     /// </summary>
     public static SKTypeface LegacyThermal(SKFontStyleWeight weight)
-        => (int)weight >= 600
+        => weight >= SKFontStyleWeight.SemiBold
             ? ArialBold.Value ?? Bold.Value
             : VerdanaRegular.Value ?? Regular.Value;
 
