@@ -1114,7 +1114,7 @@ internal sealed class A4ReceiptPage(IA4ReceiptPageSurface surface, A4Layout? lay
         logo.Height == 0 ? 0f : height * logo.Width / logo.Height;
 
     // Ink-based placement for the fiscal header's left/right marks, delegated
-    // to the shared ink box in the drawing kernel.
+    // to ReceiptMarkInk.
     private static float InkWidth(SKBitmap logo, float inkHeight) =>
         ReceiptMarkInk.WidthFor(logo, inkHeight);
 
